@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace CimClient.Core.Messaging
+{
+    public class JoinGroupRequest
+    {
+        public List<string> GroupNames { get; set; } = new List<string>();
+    }
+}

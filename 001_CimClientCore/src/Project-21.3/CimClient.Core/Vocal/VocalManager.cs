@@ -1,0 +1,193 @@
+using System.Collections.Concurrent;
+using CimClient.Core.Analytics.Models;
+using CimClient.Core.Api.Configs.Cim;
+using CimClient.Core.Api.Configs.Cim.Input;
+using CimClient.Core.Api.Configs.Cim.Input.CombinedInput;
+using CimClient.Core.Api.Configs.Cim.Input.CombinedInput.LogicTypes;
+using CimClient.Core.Api.Configs.Cim.Input.DtmfGroup;
+using CimClient.Core.Api.Configs.Cim.Input.DtmfInput;
+using CimClient.Core.Api.Configs.Cim.Input.Gpio;
+using CimClient.Core.Api.Configs.Cim.Input.HighPowerRssi;
+using CimClient.Core.Api.Configs.Cim.Output;
+using CimClient.Core.Api.Configs.Cim.Output.Buzzer;
+using CimClient.Core.Api.Configs.Cim.Output.CosStrobeCtcss;
+using CimClient.Core.Api.Configs.Cim.Output.Ptt;
+using CimClient.Core.Api.Configs.Cim.PreRxModDelayDetect;
+using CimClient.Core.Api.Configs.Cim.SignallingTone;
+using CimClient.Core.Api.Configs.Cim.Vad;
+using CimClient.Core.Api.Configs.Cim.Vox;
+using CimClient.Core.Api.Configs.Common;
+using CimClient.Core.Messaging;
+using CimClient.Core.Messaging.Messages;
+using CimClient.Core.Repositories.Recorders;
+using CimClient.Core.Services.Common;
+using CimClient.Core.Shared;
+using CimClient.Core.State;
+using CimClient.Core.State.Vocal;
+using CimClient.Infrastructure;
+using CimClient.Infrastructure.Dtos;
+using CimClient.SipStack.Enums;
+using MediatR;
+using Microsoft.Extensions.Logging;
+using MSettings = CimClient.Core.Api.Configs.Cim.Settings;
+using static CimClient.Core.Shared.Utils;
+using static CimClient.Core.State.CimResourceState;
+using static CimClient.Core.State.Trigger;
+using static CimClient.Core.State.Vocal.Trigger;
+using static CimClient.Core.Api.Configs.Cim.ResourceType;
+using PttType = CimClient.Core.Api.Configs.Cim.Output.Ptt.PttType;
+
+namespace CimClient.Core.Vocal;
+
+public partial class VocalManager : IVocalManager
+{
+    public async Task<bool> InitializeAsync()
+    {
+        _logger.LogInformation("Initializing VocalManager");
+
+        if (VocalInitialized)
+        {
+            return VocalInitialized;
+        }
+
+        var initialized = await _stateService.Initialize();
+        if (!initialized)
+        {
+            RestartApplication();
+        }
+
+        _stateService.OnUpdateConfig += OnUpdateConfig;
+        _stateService.OnDisconnected += OnDisconnected;
+        AddStateServiceListeners();
+        await ConfigureVocalSdk();
+        if (VocalInitialized)
+        {
+            await _stateService.SendStatusToArtemis(_vocal);
+        }
+
+        return VocalInitialized;
+    }
+
+    private async void OnSpeechStateChanged(int channelId, SpeechStatus status)
+    {
+        var cimResource = GetCimResource(channelId);
+        _logger.LogInformation($"{cimResource?.GetChannelInfo() ?? $"[c-{channelId}]"} speech status changed (status:{status})");
+        if (cimResource != null && cimResource.Type is Radio && cimResource.SipRegistered)
+        {
+            var cimResourceOnAnotherCall = RadioCimResourceOfSharedTxChannelOnAnotherCall(cimResource);
+            if (cimResourceOnAnotherCall != null)
+            {
+                _logger.LogDebug(
+                    $"{cimResource.GetChannelInfo()} resource is on another call being used as TX ignore VAD {cimResourceOnAnotherCall.GetChannelInfo()}");
+                return;
+            }
+
+            var semaphoreLocked = false;
+            try
+            {
+                semaphoreLocked = await cimResource.SpeechStateChangedSemaphoreSlim.WaitAsync(TimeSpan.FromMilliseconds(1000));
+                if(!semaphoreLocked)
+                    _logger.LogError($"{cimResource.GetChannelInfo()} failed to get SpeechStateChangedSemaphoreSlim lock");
+                
+                _logger.LogInformation($"{cimResource.GetChannelInfo()} handling speech state changed");
+
+                switch (status)
+                {
+                    case SpeechStatus.On:
+                        cimResource.SpeechStatus = SpeechStatus.On;
+
+                        try
+                        {
+                            StartRadioIncomingDelayTimerTask = StartRadioIncomingDelayTimer(cimResource, channelId);
+                            await StartRadioIncomingDelayTimerTask;
+                        }
+                        catch (Exception)
+                        {
+                        }
+
+                        if (StartRadioIncomingDelayTimerTask != null &&
+                            StartRadioIncomingDelayTimerTask.IsCompletedSuccessfully)
+                        {
+                            cimResource.StopAutoHangupRestartTimer();
+                            RadioStopAutoHangupTimer(cimResource);
+                            StopRadioIncomingCallTimer(channelId);
+                        }
+
+                        StartRadioIncomingDelayTimerTask = null;
+                        break;
+
+                    case SpeechStatus.Off:
+                        var originalSpeechStatus = cimResource.SpeechStatus;
+
+                        cimResource.SpeechStatus = SpeechStatus.Off;
+
+
+                        if (StartRadioIncomingDelayTimerTask != null &&
+                            !StartRadioIncomingDelayTimerTask.IsCompleted)
+                        {
+                            _logger.LogInformation($"{cimResource.GetChannelInfo()} disposing StartRadioIncomingDelayTimerTask");
+                            StartRadioIncomingDelayTimerTask.Dispose();
+                            SetAtaRecording(cimResource, false, false);
+                            StopRadioIncomingDelayTimer(channelId, cimResource);
+                        }
+                        
+                        _logger.LogInformation($"{cimResource.GetChannelInfo()} current state is {cimResource.CurrentCimResourceState}, speech:{cimResource.SpeechStatus}");
+
+                        if (cimResource.CurrentCimResourceState == CimResourceState.Idle)
+                        {
+                            RadioStopAutoHangupTimer(cimResource);
+                            StopRadioIncomingCallTimer(channelId);
+                        }
+                        else if (originalSpeechStatus == SpeechStatus.On)
+                        {
+                            cimResource.StartAutoHangupRestartTimer(OnChannelHangupTimerElapsed);
+                            RestartRadioIncomingCallTimer(cimResource, channelId);
+                        }
+
+                        break;
+                }
+            }
+            finally
+            {
+                if (semaphoreLocked)
+                {
+                    cimResource.SpeechStateChangedSemaphoreSlim.Release();
+                    _logger.LogError($"{cimResource.GetChannelInfo()} released SpeechStateChangedSemaphoreSlim lock");
+                }
+            }
+        }
+    }
+
+    private async Task DtmfReleased(DtmfReleased dtmfReleased, CimResource cimResource)
+    {
+        try
+        {
+            await cimResource.DtmfReleasedSemaphoreSlim.WaitAsync();
+            while (cimResource.DtmfCancellationTokenSource == null)
+            {
+                await Task.Delay(10);
+            }
+
+            try
+            {
+                cimResource.DtmfCancellationTokenSource?.Cancel();
+                while (cimResource.DtmfCancellationTokenSource != null)
+                {
+                    await Task.Delay(10);
+                }
+            }
+            catch (Exception e)
+            {
+                _logger.LogError($"{cimResource.GetChannelInfo()} unable to cancel dtmf cancellation token: " + e.Message);
+            }
+
+
+            _logger.LogInformation($"{cimResource.GetChannelInfo()} dtmf released (digits:{dtmfReleased.Dtmf})");
+            await _vocal.FxoStopTones(cimResource.TxChannel.EamChannelId);
+        }
+        finally
+        {
+            cimResource.DtmfReleasedSemaphoreSlim.Release();
+        }
+    }
+}
