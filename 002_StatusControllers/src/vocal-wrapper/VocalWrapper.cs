@@ -5,6 +5,128 @@ namespace vocal_tellaro_gateway {
 
     public partial class VocalWrapper {
 
+        /* Events the application sets (vocal_set_event). */
+        public const int VCEVENT__OFFHOOK = 0x7E01;
+        public const int VCEVENT__ONHOOK = 0x7E02;
+        public const int VCEVENT__HOOK_FLASH = 0x7E03;
+        public const int VCEVENT__ANALOG_PTT_ON = 0x7E04;
+        public const int VCEVENT__ANALOG_PTT_OFF = 0x7E05;
+        public const int VCEVENT__INITIATE_PHONE_CALL = 0x7E06;
+        public const int VCEVENT__DTMF_PARAMETER_UPDATED = 0x7E07;
+        public const int VCEVENT__EXECUTE_TGEN_TONE = 0x7E08;
+        public const int VCEVENT__STOP_TONE_GENERATOR = 0x7E09;
+        public const int VCEVENT__RESET_PHYSICAL_INTERFACE = 0x7E0A;
+        public const int VCEVENT__SET_IPBX_GAIN = 0x7E0B;
+
+        /* Statuses Vocal reports (report status callback). */
+        public const int VSTAT_IPBX_CALL_RINGING = 0x7F01;
+        public const int VSTAT_IPBX_REMOTE_DISCONNECT = 0x7F02;
+        public const int VSTAT_IPBX_CALL_PROGRESSING = 0x7F03;
+        public const int VSTAT_IPBX_SIP_REGISTRATION_STATUS = 0x7F04;
+        public const int VSTAT_IPBX_CALL_ACCEPTED = 0x7F05;
+        public const int VSTAT_IPBX_REMOTE_REJECT = 0x7F06;
+        public const int VSTAT_LOW_LEVEL_PORT_STATUS_CHANGED = 0x7F07;
+        public const int VSTAT_TELEPHONE_DEVICE_STATUS_CHANGED = 0x7F08;
+        public const int VSTAT_SYSTEM_WARNING = 0x7F09;
+        public const int VSTAT_RTP_SESSION_STARTED = 0x7F0A;
+        public const int VSTAT_RTP_SESSION_STOPPED = 0x7F0B;
+        public const int VSTAT_RADIO_ACTIVE = 0x7F0C;
+        public const int VSTAT_RADIO_INACTIVE = 0x7F0D;
+        public const int VSTAT_RTP_JITTER_BUFFER_STATUS_CHANGED = 0x7F0E;
+        public const int VSTAT_MEDIA_SESSION_STATUS_CHANGED = 0x7F0F;
+        public const int VSTAT_VOX_ON = 0x7F10;
+        public const int VSTAT_VOX_OFF = 0x7F11;
+        public const int VCSTAT__RTP_DTMF_RECEIVED = 0x7F12;
+        public const int VCSTAT__EVENT_DTMF_TONE_DETECTED = 0x7F13;
+        public const int VCSTAT__EVENT_DTMF_TONE_UNDETECTED = 0x7F14;
+        public const int VCSTAT__CONTROL_CHANGED_NOTIFY = 0x7F15;
+        public const int VCSTAT__VAD_ON = 0x7F16;
+        public const int VCSTAT__VAD_OFF = 0x7F17;
+        public const int VCSTAT__TELEPHONE_READY = 0x7F18;
+        public const int VPSTAT__TONE_DETECTOR_EVENT = 0x7F19;
+        public const int VPSTAT__CP_DIALTONE_FOUND = 0x7F1A;
+        public const int VPSTAT__CP_DIALTONE_LOST = 0x7F1B;
+        public const int VPSTAT__CP_BUSY_FOUND = 0x7F1C;
+        public const int VPSTAT__CP_RRING_FOUND = 0x7F1D;
+
+        /* Device state (svalue of VSTAT_TELEPHONE_DEVICE_STATUS_CHANGED), type and port modes. */
+        public const int TELEPHONE_DEVICE_STATE_IDLE = 0x0001;
+        public const int TELEPHONE_DEVICE_STATE_ORIGINATE_MASK = 0x0006;
+        public const int TELEPHONE_DEVICE_TYPE_FXO = IPBX_DEV__FXO;
+        public const int TELEPHONE_DEVICE_TYPE_APPLICATION_EXTENSION = 0x00C0;
+        public const int RSYNC_MODE_TELEPHONY = 1;
+        public const int TSYNC_MODE_AS_RSYNC_PLAYBACK = 2;
+        public const int IPBX_FLAGS__SIP_CALL_ACTIVE = 0x0002;
+
+        /* Older names of existing constants. */
+        public const int DTMF_DIGIT_9 = DTMF__DIGIT_9;
+        public const int DTMF_DIGIT_STAR = DTMF__DIGIT_STAR;
+        public const int DTMF_DIGIT_POUND = DTMF__DIGIT_POUND;
+        public const int DTMF_DIGIT_R = DTMF__DIGIT_HOOKFLASH;
+        public const int DTMF_RECEIVE_METHOD_AUDIO = 1;
+        public const int DTMF_RECEIVE_METHOD_RTP = 2;
+        public const int DTMF_RECEIVE_METHOD_SIP = 3;
+        public const int RADIO_CONTROL_TYPE_VOX = RADIO_CONTROL__VOX;
+        public const int RADIO_CONTROL_TYPE_VAD = RADIO_CONTROL__VAD;
+        public const int REQUEST_METHOD_MESSAGE = SIP_METHOD_MESSAGE;
+        public const int SIP_MESSAGE_DIRECTION_SEND = SIP_MESSAGE_DIR_SEND;
+        public const int ANALOG_LOOPBACK_RX = ANALOG_LOOPBACK_RX_MUTE;
+        public const int ANALOG_LOOPBACK_TX = ANALOG_LOOPBACK_TX_MUTE;
+        public const int CALL_PROGRESS_DIALTONE = CP_STATUS_GROUP__DIALTONE;
+        public const int FP_CONTROL_UP = CIM_INPUT__UP;
+        public const int FP_CONTROL_DOWN = CIM_INPUT__DOWN;
+        public const int FP_CONTROL_LEFT = CIM_INPUT__LEFT;
+        public const int FP_CONTROL_RIGHT = CIM_INPUT__RIGHT;
+        public const int FP_CONTROL_CENTER = CIM_INPUT__CENTER;
+        public const int LED_CIM_LED_RED = CIM_LED__CHANNEL_R;
+        public const int LED_CIM_LED_GREEN = CIM_LED__CHANNEL_G;
+        public const int LED_CIM_LCD_BACKLIGHT = CIM_LED__LCD_BACKLIGHT;
+        public const int LED_OPIM_BOARD_RED = OPIM_LED__OPIM_R;
+        public const int LED_OPIM_BOARD_GREEN = OPIM_LED__OPIM_G;
+        public const int LED_OPIM_SELECTED_RED = OPIM_LED__SELECTED_R;
+        public const int LED_OPIM_SELECTED_GREEN = OPIM_LED__SELECTED_G;
+        public const int LED_OPIM_UNSELECTED_RED = OPIM_LED__UNSELECTED_R;
+        public const int LED_OPIM_UNSELECTED_GREEN = OPIM_LED__UNSELECTED_G;
+        public const int LED_OPIM_SPARE_RED = OPIM_LED__SPARE_R;
+        public const int LED_OPIM_SPARE_GREEN = OPIM_LED__SPARE_G;
+        public const int LED_OPIM_LCD_BACKLIGHT = OPIM_LED__LCD_BACKLIGHT;
+        public const int LED_OPRA_AUX_RED = OPRA_LED__AUX_R;
+        public const int LED_OPRA_AUX_GREEN = OPRA_LED__AUX_G;
+        public const int LED_OPRA_OPRA_RED = OPRA_LED__OPRA_R;
+        public const int LED_OPRA_OPRA_GREEN = OPRA_LED__OPRA_G;
+        public const int LED_OPRA_LCD_BACKLIGHT = OPRA_LED__LCD_BACKLIGHT;
+        public const int LED_OFF = 0;
+        public const int LED_ON = 1;
+        public const int LCD_CLEAR = 0;
+        public const int LCD_CURSOR_ON = 3;
+
+        /** Board controls read with GetControl and reported by VCSTAT__CONTROL_CHANGED_NOTIFY. */
+        public static class Controllist {
+            public const int control__opim_volume_select = OPIM_INPUT__SELECTED_VOLUME;
+            public const int control__opim_button_select = OPIM_INPUT__SELECTED_BUTTON;
+            public const int control__opim_volume_unselect = OPIM_INPUT__UNSELECTED_VOLUME;
+            public const int control__opim_button_unselect = OPIM_INPUT__UNSELECTED_BUTTON;
+            public const int control__opim_foot_pedal_detect = OPIM_INPUT__FOOT_PEDAL_DETECTED;
+            public const int control__opim_foot_pedal_ptt = OPIM_INPUT__FOOT_PEDAL_PTT;
+            public const int control__opim_aux_ptt = OPIM_INPUT__AUX_PTT;
+            public const int control__opim_handset_primary_ptt = OPIM_INPUT__PRIMARY_HANDSET_PTT;
+            public const int control__opim_handset_secondary_ptt = OPIM_INPUT__SECONDARY_HANDSET_PTT;
+            public const int control__opim_handset_primary_hook = OPIM_INPUT__PRIMARY_HANDSET_HOOK_STATE;
+            public const int control__opim_handset_secondary_hook = OPIM_INPUT__SECONDARY_HANDSET_HOOK_STATE;
+            public const int control__opim_lcd_up = OPIM_INPUT__LCD_UP;
+            public const int control__opim_lcd_center = OPIM_INPUT__LCD_CENTER;
+            public const int control__opim_lcd_down = OPIM_INPUT__LCD_DOWN;
+            public const int control__opim_power_select = OPIM_OUTPUT__SELECTED_POWER;
+            public const int control__opra_lcd_up = OPRA_INPUT__LCD_UP;
+            public const int control__opra_lcd_down = OPRA_INPUT__LCD_DOWN;
+            public const int control__opra_lcd_center = OPRA_INPUT__LCD_CENTER;
+            public const int control__opra_volume = OPRA_INPUT__AUX_VOLUME;
+            public const int control__opra_switch = OPRA_INPUT__OPRA_SWITCH;
+            public const int control__opra_button = OPRA_INPUT__AUX_BUTTON;
+            public const int control__opra_detect_1 = OPRA_INPUT__DETECT_1;
+            public const int control__opra_detect_2 = OPRA_INPUT__DETECT_2;
+        }
+
         public VocalWrapper() { 
             Callback = null;
             ClearCallbackPointers();
@@ -99,8 +221,8 @@ namespace vocal_tellaro_gateway {
 	    public string GetCfgParameter(string name)
         {
 		    string result;
-		    const ulong res_size = 256;
-		    IntPtr res = Marshal.AllocHGlobal((int)res_size);
+		    const int res_size = 256;
+		    IntPtr res = Marshal.AllocHGlobal(res_size);
 
 		    vocal_get_cfg_parameter(name, res, res_size);
 
@@ -366,6 +488,30 @@ namespace vocal_tellaro_gateway {
 		    return vocal_voipapi_set_tone_parameters((ushort)channel, pstr);
         }
 
+	    public int StartToneDetector(int channel, int slew_rate, ToneDetectorCoef[] coefs)
+        {
+		    int size = Marshal.SizeOf<tone_detector_coef_t>();
+		    IntPtr data = Marshal.AllocHGlobal(size * coefs.Length);
+
+		    /* Copy the coefficients into the native structure array. */
+		    for (int i = 0; i < coefs.Length; i++) {
+			    tone_detector_coef_t coef = new tone_detector_coef_t {
+				    demod_frequency = coefs[i].DemodFrequency,
+				    phase_limit = coefs[i].PhaseLimit,
+				    threshold = coefs[i].Threshold,
+				    off_to_on = coefs[i].OffToOn,
+				    on_keep = coefs[i].OnKeep,
+				    on_to_off = coefs[i].OnToOff,
+				    mask = coefs[i].Mask
+			    };
+			    Marshal.StructureToPtr(coef, data + i * size, false);
+            }
+
+		    int res = vocal_voipapi_start_tone_detector((ushort)channel, (ushort)coefs.Length, (short)slew_rate, data);
+		    Marshal.FreeHGlobal(data);
+		    return res;
+        }
+
 	    public int StopToneDetector(int channel) 
         {
 		    return vocal_voipapi_stop_tone_detector((ushort)channel);
@@ -450,6 +596,16 @@ namespace vocal_tellaro_gateway {
 	    private static void ReportStatusCallback(ushort channel, string message, ushort direction) 
         {
 		    Callback.NewSipMessage(channel, message, direction);
+        }
+
+	    /* Static C# Callback: the application may replace the call id in the native buffer. */
+	    private static void SipNewCallIdCallback(ushort channel, IntPtr call_id, uint max_call_id_size, ushort request_method)
+        {
+		    string cs_call_id = Callback.NewSipCallId(channel, Marshal.PtrToStringAnsi(call_id), request_method) ?? "";
+		    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(cs_call_id);
+		    int len = Math.Min(bytes.Length, (int)max_call_id_size - 1);
+		    Marshal.Copy(bytes, 0, call_id, len);
+		    Marshal.WriteByte(call_id, len, 0);
         }
 
 	    /* Static C# Callback */
@@ -897,7 +1053,11 @@ namespace vocal_tellaro_gateway {
             parm__tx_delay,
 
             /** Configuration for additional media path (Variable AudioSockets between 2 channels) delay. */
-            parm__rx_delay
+            parm__rx_delay,
+
+            /** Flags or-ed into a gain id (SetGain) and an output control id (SetControl). */
+            audio_route__gain_name = GD_FLAG_GAIN,
+            audio_route__control_name = GD_FLAG_OUTPUT
         };
 
         /** A Vocal callback that provides text for printing. Set by vocal_set_formatted_print_routine_callback(). */

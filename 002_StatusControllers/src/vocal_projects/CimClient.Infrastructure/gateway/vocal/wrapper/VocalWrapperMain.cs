@@ -1890,7 +1890,7 @@ namespace vocal_tellaro_gateway
 			int gain_level;
 			try
 			{
-				gain_id = Int32.Parse(gain_id_str) | VocalWrapper.Symlist.audio_route__gain_name;
+				gain_id = Int32.Parse(gain_id_str) | (int)VocalWrapper.Symlist.audio_route__gain_name;
 				gain_level = Int32.Parse(gain_level_str);
 			}
 			catch (Exception e)
@@ -1956,7 +1956,7 @@ namespace vocal_tellaro_gateway
 			int value;
 			try
 			{
-				control_id = Int32.Parse(control_id_str) | VocalWrapper.Symlist.audio_route__control_name;
+				control_id = Int32.Parse(control_id_str) | (int)VocalWrapper.Symlist.audio_route__control_name;
 				value = Int32.Parse(value_str);
 			}
 			catch (Exception e)
@@ -2000,7 +2000,7 @@ namespace vocal_tellaro_gateway
 			int gain_level;
 			try
 			{
-				gain_id = Int32.Parse(gain_id_str) | VocalWrapper.Symlist.audio_route__gain_name;
+				gain_id = Int32.Parse(gain_id_str) | (int)VocalWrapper.Symlist.audio_route__gain_name;
 				gain_level = Int32.Parse(gain_level_str);
 			}
 			catch (Exception e)
@@ -2033,7 +2033,7 @@ namespace vocal_tellaro_gateway
 			int value;
 			try
 			{
-				control_id = Int32.Parse(control_id_str) | VocalWrapper.Symlist.audio_route__control_name;
+				control_id = Int32.Parse(control_id_str) | (int)VocalWrapper.Symlist.audio_route__control_name;
 				value = Int32.Parse(value_str);
 			}
 			catch (Exception e)
