@@ -42,6 +42,10 @@
 #define VSTAT_TELEPHONE_DEVICE_STATUS_CHANGED 0x7F08
 #define VSTAT_RADIO_ACTIVE 0x7F0C
 #define VSTAT_RADIO_INACTIVE 0x7F0D
+#define VCSTAT__RTP_DTMF_RECEIVED 0x7F12
+#define VCSTAT__EVENT_DTMF_TONE_DETECTED 0x7F13
+#define VCSTAT__VAD_ON 0x7F16
+#define VCSTAT__VAD_OFF 0x7F17
 #define DEVICE_STATE_IDLE 0x0001
 #define DEVICE_STATE_ORIGINATE 0x0002
 #define CALL_PROGRESS_RINGING 0x0800
@@ -52,7 +56,12 @@
 #define PARM__API_DIAL_STRING 3
 #define PARM__API_SIP_CALL_ID 17
 #define PARM__VOIP_DTMF_GENERATE_DIGIT 22
+#define PARM__VOIP_DTMF_RECEIVE_DIGIT 26
 #define STAT__RADIO_PTT_ACTIVE 40
+#define STAT__GENERIC_VAD_ACTIVE 55
+#define STAT__DISCRETE_CODEC_GPIO 61
+#define STAT__DTMF_DETECT 68
+#define DISCRETE_CODEC_HC_BIT 1
 
 #define CHANNELS 16
 #define MAX_CHANNEL 64
@@ -113,8 +122,16 @@ static long long now_ms(void)
     return ts.tv_sec * 1000LL + ts.tv_nsec / 1000000;
 }
 
+static void set_param_int(int index, int channel, int value);
+
+/* A status that carries a value leaves it in the parameter the application reads. */
 static void deliver(int status, int svalue, int channel)
 {
+    if (channel >= 0 && channel < MAX_CHANNEL) {
+        if (status == VCSTAT__EVENT_DTMF_TONE_DETECTED) set_param_int(STAT__DTMF_DETECT, channel, svalue);
+        if (status == VCSTAT__RTP_DTMF_RECEIVED) set_param_int(PARM__VOIP_DTMF_RECEIVE_DIGIT, channel, svalue);
+        if (status == VCSTAT__VAD_ON || status == VCSTAT__VAD_OFF) set_param_int(STAT__GENERIC_VAD_ACTIVE, channel, status == VCSTAT__VAD_ON);
+    }
     trace("status 0x%04x svalue 0x%04x channel %d\n", status, svalue, channel);
     if (status_cb) status_cb((unsigned short)channel, (unsigned short)status, (unsigned short)svalue);
 }
@@ -192,10 +209,12 @@ static void handle_event(int vevent, int channel)
 {
     switch (vevent) {
     case VCEVENT__OFFHOOK:
+        set_param_int(STAT__DISCRETE_CODEC_GPIO, channel, DISCRETE_CODEC_HC_BIT);
         deliver(VSTAT_TELEPHONE_DEVICE_STATUS_CHANGED, DEVICE_STATE_ORIGINATE, channel);
         break;
     case VCEVENT__ONHOOK:
         set_param_int(STAT__RADIO_PTT_ACTIVE, channel, 0);
+        set_param_int(STAT__DISCRETE_CODEC_GPIO, channel, 0);
         deliver(VSTAT_TELEPHONE_DEVICE_STATUS_CHANGED, DEVICE_STATE_IDLE, channel);
         break;
     case VCEVENT__ANALOG_PTT_ON:

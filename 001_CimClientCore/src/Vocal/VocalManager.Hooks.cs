@@ -1,8 +1,6 @@
 using CimClient.Core.Api.Configs.Cim;
 using CimClient.Core.Api.UploadFiles;
 using CimClient.Core.State;
-using CimClient.Core.Validators;
-using CimClient.Core.Vocal.Dtos;
 using CimClient.Infrastructure.Dtos;
 using Microsoft.Extensions.Logging;
 using RadioChannel = CimClient.Core.Messaging.Messages.RadioChannel;
@@ -132,19 +130,6 @@ public partial class VocalManager
     private void OnRadioStateChanged(int channelId, RadioStatus status)
     {
         _logger.LogInformation($"[c-{channelId}] radio status changed (status:{status})");
-    }
-
-    private async void OnSpeechStateChanged(int channelId, SpeechStatus status)
-    {
-        _logger.LogInformation($"[c-{channelId}] speech status changed (status:{status})");
-
-        var resource = _stateService.CimResources.FirstOrDefault(cr => cr.RxChannel.EamChannelId == channelId);
-        if (resource is not { Type: ResourceType.Radio }) return;
-
-        resource.SpeechStatus = status;
-
-        if (status == SpeechStatus.Off)
-            await RadioIncomingDelayTimerElapsed(resource, channelId);
     }
 
     private async Task StartRadioIncomingDelayTimer(CimResource cimResource, int channelId)

@@ -48,6 +48,7 @@ namespace vocal_tellaro_gateway {
         public const int VPSTAT__CP_DIALTONE_LOST = 0x7F1B;
         public const int VPSTAT__CP_BUSY_FOUND = 0x7F1C;
         public const int VPSTAT__CP_RRING_FOUND = 0x7F1D;
+        public const int VPSTAT__CP_SILENCE_FOUND = 0x7F1E;
 
         /* Device state (svalue of VSTAT_TELEPHONE_DEVICE_STATUS_CHANGED), type and port modes. */
         public const int TELEPHONE_DEVICE_STATE_IDLE = 0x0001;

@@ -110,9 +110,10 @@ public class StateService : IStateService
         CimResources.Clear();
         cimConfig.Resources.ForEach(resource =>
         {
-            resource.TransitionError += (state, trigger) =>
+            resource.TransitionError += async (state, trigger) =>
             {
                 _logger.LogInformation($"{resource.GetChannelInfo()} transition Error ({trigger}) => ({state})");
+                await _client.Messaging.SendErrorTriggeringCimResource(resource, state, trigger);
             };
             resource.Logger = _cimResourceLogger;
             CimResources.Add(resource);
@@ -256,7 +257,7 @@ public class StateService : IStateService
         _client.Messaging.OnUpdateConfigMessage += OnUpdateConfigMessage;
         _client.Messaging.OnChangeRadioChannelMessage += OnChangeRadioChannelMessage;
         _client.Messaging.OnFlashLineMessage += OnFlashLineMessage;
-        _client.Messaging.OnSignalrDisconnected += OnDisconnected;
+        _client.Messaging.OnSignalrDisconnected += () => OnDisconnected?.Invoke() ?? Task.FromResult(false);
 
         var cimId = CimConfig?.Id;
 

@@ -182,7 +182,7 @@ namespace CimClient.Core.Vocal
 
 				_logger.LogInformation(cimResource.GetChannelInfo() + " dtmf pressed (digits:" + dtmfPressed.Dtmf + ")");
 				cimResource.DtmfCancellationTokenSource = new CancellationTokenSource();
-				await _vocal.FxoDial(cimResource.TxChannel.EamChannelId, dtmfPressed.Dtmf, 20000, cimResource.DtmfCancellationTokenSource, false);
+				await _vocal.FxoDial(cimResource.TxChannel.EamChannelId, dtmf, 20000, cimResource.DtmfCancellationTokenSource, false);
 			}
 			finally
 			{

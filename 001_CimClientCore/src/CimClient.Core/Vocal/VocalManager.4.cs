@@ -114,7 +114,7 @@ public partial class VocalManager : IVocalManager
                 cimResource.CimId, new AlertDtmfSequenceDetected()
                 {
                     CimId = cimResource.CimId,
-                    CimName = cimResource.Name,
+                    CimName = cimResource.CimName,
                     CimResourceId = cimResource.Id,
                     CimResourceName = cimResource.Name,
                     DtmfSequence = matchedAlertDtmfSequence
@@ -147,7 +147,7 @@ public partial class VocalManager : IVocalManager
         if (cimResource.Type != ResourceType.Radio)
             return;
 
-        var channel = cimResource.RxChannel;
+        Channel channel = cimResource.RxChannel;
         if (channel.IsNotchFilterEnabled)
         {
             _logger.LogInformation($"{cimResource.GetChannelInfo()} starting notch filter (channel:{channel.EamChannelId})");

@@ -79,6 +79,17 @@ public partial class VocalManager : IVocalManager
         return success;
     }
 
+    /// <summary>Simulation mode has no board: every configured resource goes where a registered board leaves it.</summary>
+    private void InitSimulationConfigValues()
+    {
+        _stateService.CimConfig?.Resources.ForEach(resource =>
+        {
+            _stateService.Fire(new TriggerCommand(Trigger.Unregistered), resource).GetAwaiter().GetResult();
+            _stateService.Fire(new TriggerCommand(Trigger.Registered), resource).GetAwaiter().GetResult();
+            resource.SipRegistered = true;
+        });
+    }
+
     public async Task<bool> UnInitialize()
     {
         _vocal.OnDisconnectCallStateChanged -= OnDisconnectCallStateChanged;

@@ -104,6 +104,7 @@ namespace CimClient.Core.Api.Configs.Cim
         public ILogger<CimResource> Logger { get; set; }
 
         public SpeechStatus SpeechStatus { get; set; } = SpeechStatus.Unknown;
+        public int SpeechStateChangedAsAnInt { get; set; }
 
         public SipResourceInfo SipResourceInfo { get; set; }
         public bool SipRegistered { get; set; }

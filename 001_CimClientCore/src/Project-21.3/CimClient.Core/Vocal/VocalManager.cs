@@ -1,41 +1,19 @@
 using System.Collections.Concurrent;
-using CimClient.Core.Analytics.Models;
 using CimClient.Core.Api.Configs.Cim;
-using CimClient.Core.Api.Configs.Cim.Input;
-using CimClient.Core.Api.Configs.Cim.Input.CombinedInput;
-using CimClient.Core.Api.Configs.Cim.Input.CombinedInput.LogicTypes;
-using CimClient.Core.Api.Configs.Cim.Input.DtmfGroup;
-using CimClient.Core.Api.Configs.Cim.Input.DtmfInput;
-using CimClient.Core.Api.Configs.Cim.Input.Gpio;
-using CimClient.Core.Api.Configs.Cim.Input.HighPowerRssi;
-using CimClient.Core.Api.Configs.Cim.Output;
-using CimClient.Core.Api.Configs.Cim.Output.Buzzer;
-using CimClient.Core.Api.Configs.Cim.Output.CosStrobeCtcss;
-using CimClient.Core.Api.Configs.Cim.Output.Ptt;
-using CimClient.Core.Api.Configs.Cim.PreRxModDelayDetect;
-using CimClient.Core.Api.Configs.Cim.SignallingTone;
-using CimClient.Core.Api.Configs.Cim.Vad;
-using CimClient.Core.Api.Configs.Cim.Vox;
-using CimClient.Core.Api.Configs.Common;
 using CimClient.Core.Messaging;
 using CimClient.Core.Messaging.Messages;
-using CimClient.Core.Repositories.Recorders;
-using CimClient.Core.Services.Common;
 using CimClient.Core.Shared;
 using CimClient.Core.State;
 using CimClient.Core.State.Vocal;
 using CimClient.Infrastructure;
 using CimClient.Infrastructure.Dtos;
-using CimClient.SipStack.Enums;
 using MediatR;
 using Microsoft.Extensions.Logging;
-using MSettings = CimClient.Core.Api.Configs.Cim.Settings;
 using static CimClient.Core.Shared.Utils;
 using static CimClient.Core.State.CimResourceState;
 using static CimClient.Core.State.Trigger;
 using static CimClient.Core.State.Vocal.Trigger;
 using static CimClient.Core.Api.Configs.Cim.ResourceType;
-using PttType = CimClient.Core.Api.Configs.Cim.Output.Ptt.PttType;
 
 namespace CimClient.Core.Vocal;
 
@@ -158,7 +136,16 @@ public partial class VocalManager : IVocalManager
         }
     }
 
-    private async Task DtmfReleased(DtmfReleased dtmfReleased, CimResource cimResource)
+    private void OnChannelHangupTimerElapsed(object? sender, System.Timers.ElapsedEventArgs e)
+    {
+        foreach (var cimResource in _stateService.CimResources.Where(cr =>
+                     cr.Type is Radio && cr.CurrentCimResourceState == OnCall && _radioAutoHangupTimers[cr.RxChannel.EamChannelId] == null))
+        {
+            RestartRadioAutoHangupTimer(cimResource);
+        }
+    }
+
+    private async Task OnDtmfReleased(DtmfReleased dtmfReleased, CimResource cimResource)
     {
         try
         {

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using CimClient.Core.Api.Configs.Cim;
-using CimClient.Core.Json.Converters;
 using CimClient.Core.Messaging.Messages;
 using CimClient.Core.Messaging.Messages.FxoFlash;
 using CimClient.Core.Messaging.Messages.RadioChannel;
@@ -62,7 +61,7 @@ public partial class VocalManager : IVocalManager
 
     private static readonly SemaphoreSlim RecordingSemaphore = new(1, 1);
 
-    private async Task<bool> ShowDisconnectedAndUnInitialize()
+    private async Task<bool> OnDisconnected()
     {
         await _vocal.WriteToLcd(new LcdInfo { Row4 = "Disconnected" });
 

@@ -3,15 +3,13 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CimClient.Core.Api.Configs.Cim;
-using CimClient.Core.Api.Configs.General;
-using CimClient.Core.Helpers;
-using CimClient.Core.Messaging.Events;
 using CimClient.Core.Messaging.Messages;
 using CimClient.Core.State;
 using CimClient.Infrastructure;
 using CimClient.Infrastructure.Dtos;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using RadioChannel = CimClient.Core.Messaging.Messages.RadioChannel;
 using Timer = System.Timers.Timer;
 
 namespace CimClient.Core.Vocal
@@ -387,6 +385,19 @@ namespace CimClient.Core.Vocal
             timer?.Stop();
             timer?.Dispose();
             _guardToneTimers[(int)cimResource.TxChannel.EamChannelId] = null;
+        }
+
+        private async Task StopRadioGuardTone(CimResource cimResource)
+        {
+            _logger.LogInformation(cimResource.GetChannelInfo() + " radio transmit timeout, stopping PTT and guard tones");
+            StopGuardToneTimer(cimResource);
+            await _vocal.FxoSetPtt((int)cimResource.TxChannel.EamChannelId, false);
+            await _vocal.FxoStopTones((int)cimResource.TxChannel.EamChannelId);
+            await _client.Messaging.SendTransmitStoppedMessage(new TransmitStopped
+            {
+                CimId = cimResource.CimId,
+                CimResourceId = cimResource.Id
+            });
         }
 
         private async Task OnPttStateChanged(PttStateChanged pttStateChanged, CimResource cimResource)
