@@ -188,7 +188,7 @@ public class VocalWrapperMainTests
         menu.Report(VocalWrapper.VSTAT_IPBX_CALL_PROGRESSING, 0x2000, 1).WaitFor("Outgoing call connected");
         menu.Report(VocalWrapper.VSTAT_IPBX_REMOTE_DISCONNECT, 0, 1).WaitFor("Call Disconnected");
         menu.Report(VocalWrapper.VSTAT_IPBX_SIP_REGISTRATION_STATUS, 403, 2).WaitFor("VOIP Provider 3:1 error while registering: 403");
-        menu.Report(VocalWrapper.VCSTAT__EVENT_DTMF_TONE_DETECTED, 0, 2).WaitFor("Local DTMF tone '0' is ON");
+        menu.Report(VocalWrapper.VCSTAT__EVENT_DTMF_TONE_DETECTED, VocalWrapper.DTMF__DIGIT_POUND, 2).WaitFor("Local DTMF tone '#' is ON");
         menu.Report(VocalWrapper.VPSTAT__TONE_DETECTOR_EVENT, 0x4, 2).WaitFor("Detected tone '1200 Hz' ON - channel 3");
         menu.Report(VocalWrapper.VCSTAT__VAD_ON, 0, 4).WaitFor("Channel 5 VAD ON");
         menu.Report(VocalWrapper.VCSTAT__CONTROL_CHANGED_NOTIFY, VocalWrapper.CIM_INPUT__CENTER, 0).WaitFor("FP Center changed: 0");
