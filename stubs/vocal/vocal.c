@@ -8,6 +8,8 @@
  *   - vocal_report_status(), called by the application;
  *   - lines "status svalue channel" (numbers, 0x.. allowed) written to the FIFO named by
  *     VOCAL_STATUS_FIFO: that is how a person or a test plays the device's side.
+ * A DTMF status leaves its svalue (the digit) in the digit parameter, a VAD status sets the VAD-active
+ * parameter, and off/on hook set/clear the hook bit of the codec GPIO parameter, as the board does.
  * After startup it reports registration success (200) for every channel whose
  * "{ch}__voip_provider_1.user_name" is set. system_board_id comes from VOCAL_BOARD_ID
  * (1 CIM, 2 OPIM, 3 OPRA; default 1). The cfg is saved to VOCAL_CFG_FILE (default vocal.cfg).
@@ -328,9 +330,9 @@ int vocal_system_startup(int argc, char **argv)
     const char *board = getenv("VOCAL_BOARD_ID");
     const char *fifo = getenv("VOCAL_STATUS_FIFO");
 
-    trace("vocal_system_startup(%d", argc);
-    for (int i = 0; i < argc; i++) trace(", %s", argv[i]);
-    trace(") - Vocal SDK stand-in\n");
+    char args[512] = "";
+    for (int i = 0, n = 0; i < argc && n < (int)sizeof args; i++) n += snprintf(args + n, sizeof args - n, ", %s", argv[i]);
+    trace("vocal_system_startup(%d%s) - Vocal SDK stand-in\n", argc, args);
     if (running) return -1;
 
     pthread_mutex_lock(&lock);
@@ -646,9 +648,10 @@ int vocal_voipapi_set_tone_parameters(unsigned short channel, const char *pstr)
 
 int vocal_voipapi_start_tone_detector(unsigned short channel, unsigned short num_tones, short slew_rate, const short *coef)
 {
-    trace("vocal_voipapi_start_tone_detector(%d, %d, %d)", channel, num_tones, slew_rate);
-    for (int i = 0; i < num_tones; i++) trace(" [%d Hz mask 0x%x]", (coef[i * 7] * 8000 + 0x8000) / 0x10000, (unsigned short)coef[i * 7 + 6]);
-    trace("\n");
+    char tones[512] = "";
+    for (int i = 0, n = 0; i < num_tones && n < (int)sizeof tones; i++)
+        n += snprintf(tones + n, sizeof tones - n, " [%d Hz mask 0x%x]", (coef[i * 7] * 8000 + 0x8000) / 0x10000, (unsigned short)coef[i * 7 + 6]);
+    trace("vocal_voipapi_start_tone_detector(%d, %d, %d)%s\n", channel, num_tones, slew_rate, tones);
     return 0;
 }
 

@@ -70,7 +70,7 @@ public partial class VocalManager : IVocalManager
         => new((_, _) =>
         {
             _logger.LogInformation($"{cimResource.GetChannelInfo()} call progress tone delay timer elapsed for {callProgressToneDetectionStatus}");
-            HandlePhoneHangUp(cimResource).Wait();
+            _stateService.Fire(new State.TriggerCommand(State.Trigger.HangUp), cimResource).Wait();
         });
 
     private async void OnDtmfDetected(int channelId, ushort dtmfDigit)
