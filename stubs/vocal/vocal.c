@@ -207,9 +207,16 @@ static void new_call_id(int channel, int method, char *out, unsigned int size)
     out[size - 1] = 0;
 }
 
-static void handle_event(int vevent, int channel)
+/* Returns 0, or -1 for a hook flash on a channel that is on hook. */
+static int handle_event(int vevent, int channel)
 {
     switch (vevent) {
+    case VCEVENT__HOOK_FLASH:
+        if (!(params[STAT__DISCRETE_CODEC_GPIO][channel][0] & DISCRETE_CODEC_HC_BIT)) {
+            trace("hook flash refused: channel %d is on hook\n", channel);
+            return -1;
+        }
+        break;
     case VCEVENT__OFFHOOK:
         set_param_int(STAT__DISCRETE_CODEC_GPIO, channel, DISCRETE_CODEC_HC_BIT);
         deliver(VSTAT_TELEPHONE_DEVICE_STATUS_CHANGED, DEVICE_STATE_ORIGINATE, channel);
@@ -237,7 +244,6 @@ static void handle_event(int vevent, int channel)
     case VCEVENT__DTMF_PARAMETER_UPDATED:
         trace("generating DTMF '%c' on channel %d\n", params[PARM__VOIP_DTMF_GENERATE_DIGIT][channel][0], channel);
         break;
-    case VCEVENT__HOOK_FLASH:
     case VCEVENT__EXECUTE_TGEN_TONE:
     case VCEVENT__STOP_TONE_GENERATOR:
     case VCEVENT__RESET_PHYSICAL_INTERFACE:
@@ -248,6 +254,7 @@ static void handle_event(int vevent, int channel)
         deliver(vevent, 0, channel);
         break;
     }
+    return 0;
 }
 
 static void read_fifo(void)
@@ -447,8 +454,7 @@ int vocal_get_parameter(int index, void *val, int length, unsigned short channel
 int vocal_set_event(unsigned short evt, unsigned short channel)
 {
     trace("vocal_set_event(0x%04x, %d)\n", evt, channel);
-    handle_event(evt, channel);
-    return 0;
+    return channel < MAX_CHANNEL ? handle_event(evt, channel) : -1;
 }
 
 int vocal_set_event_on_timeout(unsigned short vevent, unsigned short channel, unsigned short timeout)

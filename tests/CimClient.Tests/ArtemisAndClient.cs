@@ -1,16 +1,28 @@
+using Newtonsoft.Json.Linq;
+
 namespace CimClient.Tests;
 
-/// <summary>The Artemis server stand-in, on a free loopback port, with its files in a folder of its own.</summary>
+/// <summary>The Artemis server stand-in, on a free loopback port, serving its CIM config or a changed copy of it.</summary>
 public sealed class ArtemisServer : RunningProgram
 {
-    public ArtemisServer(string url) : base("ArtemisStandIn.dll", $"--urls {url}")
+    public ArtemisServer(string url, Action<JObject>? changeConfig = null)
+        : base("ArtemisStandIn.dll", $"--urls {url} --Artemis:ConfigFile {Config(changeConfig)}")
     {
         Url = url;
         WaitFor("Artemis stand-in listening");
     }
 
-    public ArtemisServer() : this($"http://127.0.0.1:{FreePort()}")
+    public ArtemisServer(Action<JObject>? changeConfig = null) : this($"http://127.0.0.1:{FreePort()}", changeConfig)
     {
+    }
+
+    private static string Config(Action<JObject>? changeConfig)
+    {
+        var config = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cim-config.json")));
+        changeConfig?.Invoke(config);
+        var file = Path.Combine(Directory.CreateTempSubdirectory("cim-config-").FullName, "cim-config.json");
+        File.WriteAllText(file, config.ToString());
+        return file;
     }
 
     public string Url { get; }

@@ -3,6 +3,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
+// The programs under test share the machine's /tmp paths, the tests' folder and the Vocal stand-in in this process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CimClient.Tests;
 
 /// <summary>A program of this project started as its user starts it, in a folder of its own, its output read as it comes.</summary>

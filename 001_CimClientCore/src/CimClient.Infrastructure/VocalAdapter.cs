@@ -159,14 +159,12 @@ public class VocalAdapter : ICimAdapter, VocalWrapper.ICallback
 
     #region Calls
 
-    public Task<ErrorType> AnswerIncomingCall(int channelId, string conference)
-    {
-        _vocal.SetEvent(VocalWrapper.VCEVENT__OFFHOOK, channelId);
-        return DialSipAddress(channelId, conference);
-    }
+    public Task<ErrorType> AnswerIncomingCall(int channelId, string conference) => DialSipAddress(channelId, conference);
 
+    /// <summary>Takes the channel off hook and calls the address, as VocalWrapperMain's VOIP Dial does.</summary>
     public Task<ErrorType> DialSipAddress(int channelId, string address)
     {
+        _vocal.SetEvent(VocalWrapper.VCEVENT__OFFHOOK, channelId);
         _vocal.SetStringParameter(Symlist.parm__api_dial_string, channelId, address);
         return Result(_vocal.SetEvent(VocalWrapper.VCEVENT__INITIATE_PHONE_CALL, channelId));
     }
@@ -394,7 +392,6 @@ public class VocalAdapter : ICimAdapter, VocalWrapper.ICallback
     {
         foreach (var info in _sipResourceInfos.Where(ssi => !string.IsNullOrEmpty(ssi.ConferenceAddress)))
         {
-            _vocal.SetEvent(VocalWrapper.VCEVENT__OFFHOOK, info.ChannelId);
             DialSipAddress(info.ChannelId, info.ConferenceAddress);
         }
         return Task.FromResult(ErrorType.Ok);
