@@ -9,7 +9,8 @@
  *   - lines "status svalue channel" (numbers, 0x.. allowed) written to the FIFO named by
  *     VOCAL_STATUS_FIFO: that is how a person or a test plays the device's side.
  * A DTMF status leaves its svalue (the digit) in the digit parameter, a VAD status sets the VAD-active
- * parameter, and off/on hook set/clear the hook bit of the codec GPIO parameter, as the board does.
+ * parameter, and off/on hook set/clear the hook bit of the codec GPIO parameter, as the board does;
+ * enabling the ATA sample recording (cfg ata_sample_record.*) writes a second of silence to its file.
  * After startup it reports registration success (200) for every channel whose
  * "{ch}__voip_provider_1.user_name" is set. system_board_id comes from VOCAL_BOARD_ID
  * (1 CIM, 2 OPIM, 3 OPRA; default 1). The cfg is saved to VOCAL_CFG_FILE (default vocal.cfg).
@@ -383,12 +384,33 @@ int vocal_system_shutdown(void)
     return 0;
 }
 
+/* ATA sample recording: enabling it records (here: one second of silence) into the configured file. */
+static void start_ata_recording(void)
+{
+    char filename[PARAM_SIZE] = "";
+    pthread_mutex_lock(&lock);
+    int i = cfg_find("ata_sample_record.filename");
+    if (i >= 0) snprintf(filename, sizeof filename, "%s", cfg[i].value);
+    pthread_mutex_unlock(&lock);
+
+    FILE *f = filename[0] ? fopen(filename, "wb") : NULL;
+    if (!f) {
+        trace("ata sample recording: cannot write '%s'\n", filename);
+        return;
+    }
+    static const unsigned char silence[8000];
+    fwrite(silence, 1, sizeof silence, f);
+    fclose(f);
+    trace("ata sample recording into '%s'\n", filename);
+}
+
 int vocal_set_cfg_parameter(const char *name, const char *value)
 {
     trace("vocal_set_cfg_parameter(%s, %s)\n", name, value);
     pthread_mutex_lock(&lock);
     cfg_set(name, value);
     pthread_mutex_unlock(&lock);
+    if (strcmp(name, "ata_sample_record.enable") == 0 && strcmp(value, "1") == 0) start_ata_recording();
     return 0;
 }
 

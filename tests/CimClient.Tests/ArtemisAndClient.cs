@@ -2,27 +2,33 @@ using Newtonsoft.Json.Linq;
 
 namespace CimClient.Tests;
 
-/// <summary>The Artemis server stand-in, on a free loopback port, serving its CIM config or a changed copy of it.</summary>
+/// <summary>
+/// The Artemis server stand-in on a loopback port, serving its CIM config or a changed copy of it,
+/// with its update packages under Folder/updates and the uploaded files under Folder/uploads.
+/// </summary>
 public sealed class ArtemisServer : RunningProgram
 {
-    public ArtemisServer(string url, Action<JObject>? changeConfig = null)
-        : base("ArtemisStandIn.dll", $"--urls {url} --Artemis:ConfigFile {Config(changeConfig)}")
+    public ArtemisServer(string url, Action<JObject>? changeConfig = null) : this(url, changeConfig, Directory.CreateTempSubdirectory("artemis-").FullName)
     {
-        Url = url;
-        WaitFor("Artemis stand-in listening");
     }
 
     public ArtemisServer(Action<JObject>? changeConfig = null) : this($"http://127.0.0.1:{FreePort()}", changeConfig)
     {
     }
 
-    private static string Config(Action<JObject>? changeConfig)
+    private ArtemisServer(string url, Action<JObject>? changeConfig, string folder)
+        : base("ArtemisStandIn.dll", $"--urls {url} --Artemis:ConfigFile {Config(folder, changeConfig)} --Artemis:UpdatesFolder {folder}/updates --Artemis:UploadsFolder {folder}/uploads", folder: folder)
+    {
+        Url = url;
+        WaitFor("Artemis stand-in listening");
+    }
+
+    private static string Config(string folder, Action<JObject>? changeConfig)
     {
         var config = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "cim-config.json")));
         changeConfig?.Invoke(config);
-        var file = Path.Combine(Directory.CreateTempSubdirectory("cim-config-").FullName, "cim-config.json");
-        File.WriteAllText(file, config.ToString());
-        return file;
+        File.WriteAllText(Path.Combine(folder, "cim-config.json"), config.ToString());
+        return Path.Combine(folder, "cim-config.json");
     }
 
     public string Url { get; }

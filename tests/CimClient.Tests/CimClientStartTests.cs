@@ -42,11 +42,10 @@ public class CimClientStartTests
     public async Task UpdatePackagesAreTakenOnlyWhenNewAndWhole()
     {
         using var artemis = new ArtemisServer();
-        var updates = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "updates", "CIM")).FullName;
+        var updates = Directory.CreateDirectory(Path.Combine(artemis.Folder, "updates", "CIM")).FullName;
         var download = Directory.CreateTempSubdirectory().FullName;
         var handler = new GetUpdatePackageHandler(RestClient(artemis.Url), NullLoggerFactory.Instance);
         var request = new GetUpdatePackage { ClientType = "CIM", FileName = "cim-client.zip", PackageDownloadDirectory = download, CurrentVersion = new Version(1, 0, 0) };
-        File.Delete(Path.Combine(updates, "version.txt"));
 
         Assert.Null((await handler.Handle(request, default)).Version);
 

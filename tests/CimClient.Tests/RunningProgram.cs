@@ -17,10 +17,11 @@ public class RunningProgram : IDisposable
     private readonly Process _process;
     private readonly StringBuilder _output = new();
 
-    public string Folder { get; } = Directory.CreateTempSubdirectory("cim-test-").FullName;
+    public string Folder { get; }
 
-    public RunningProgram(string dll, string arguments = "", Dictionary<string, string>? environment = null)
+    public RunningProgram(string dll, string arguments = "", Dictionary<string, string>? environment = null, string? folder = null)
     {
+        Folder = folder ?? Directory.CreateTempSubdirectory("cim-test-").FullName;
         var start = new ProcessStartInfo("dotnet", $"{Path.Combine(AppContext.BaseDirectory, dll)} {arguments}")
         {
             WorkingDirectory = Folder,

@@ -527,7 +527,7 @@ public class MessagingService : IMessagingService
         {
             _logger.LogInformation("Updating the app to " + updatePackage.Version);
             Shared.Utils.RunLinuxCommand("rm", "-rf /tmp/cim-client", true, false);
-            Shared.Utils.RunLinuxCommand("unzip", "/tmp/cim-client.zip -o -d /tmp", true, false);
+            Shared.Utils.RunLinuxCommand("unzip", "-o /tmp/cim-client.zip -d /tmp", true, false);
             Shared.Utils.RunLinuxCommand("chmod", "777 /tmp/cim-client/Scripts/extract-and-update.sh", true, false);
             Shared.Utils.RunLinuxCommand("/tmp/cim-client/Scripts/extract-and-update.sh", null, true, false);
             if (OnUpdateConfigMessage != null)
