@@ -53,3 +53,39 @@ public class RadioJobsTests
         artemis.WaitFor(Changed(1, "\"Channel 1\"", 1));
     }
 }
+
+/// <summary>B12: a TX channel shared by two 4-wire radios, in the sip conferences for good, moves to the radio keyed.</summary>
+public class SharedTxJobsTests
+{
+    [Fact]
+    public void B12_TheSharedTxIsTransferredByTheSipServiceOrRejoinedWhenNoAnswerComes()
+    {
+        using var artemis = new ArtemisServer(config =>
+        {
+            var second = (Newtonsoft.Json.Linq.JObject)config["resources"]![2]!.DeepClone();
+            second["id"] = 14;
+            second["name"] = "Radio 4W B";
+            second["conferenceChannel"] = "1004";
+            second["rxChannelId"] = 105;
+            second["rxChannel"] = Newtonsoft.Json.Linq.JObject.FromObject(new { id = 105, name = "Radio 4W B RX", eamChannelId = 6, sipAddress = "cim1-radio4wb-rx" });
+            ((Newtonsoft.Json.Linq.JArray)config["resources"]!).Add(second);
+        });
+        using var client = new CimClientProgram(artemis, new() { ["System__IsRadioSipConferencingForever"] = "true" });
+        client.WaitFor("] => (Registered) => [Idle]", 4);
+        string Ptt(int resource, bool pressed) => Message(MessageType.PttStateChanged, new { cimResourceId = resource, pttTypeId = 1, isPressed = pressed });
+        var transfer = $"\"resourceSipAddress\":\"cim1-radio4w-tx\",\"typeId\":{(int)MessageType.TransferConferenceChannel}";
+
+        artemis.Send(Message(MessageType.TriggerCimResource, new { cimResourceId = 13, trigger = (int)Trigger.PickUp }));
+        client.WaitFor("[Radio 4W => (rxc-5, txc-4, rid-13, type-Radio)] Transition completed [PickingUp] => (PickedUp) => [OnCall]");
+        artemis.Send(Ptt(14, true));
+        artemis.WaitFor("{\"fromConferenceChannel\":\"1003\",\"toConferenceChannel\":\"1004\"," + transfer);
+        artemis.Send(Message(MessageType.ConferenceChannelTransferred, new { fromConferenceChannel = "1003", toConferenceChannel = "1004", resourceSipAddress = "cim1-radio4w-tx" }));
+        client.WaitFor("transferred status (cim1-radio4w-tx:[from:1003 => to:1004], transferred:True)");
+
+        artemis.Send(Ptt(14, false));
+        artemis.Send(Ptt(13, true));
+        artemis.WaitFor("{\"fromConferenceChannel\":\"1004\",\"toConferenceChannel\":\"1003\"," + transfer);
+        client.WaitFor("transferred status (cim1-radio4w-tx:[from:1004 => to:1003], transferred:False)");
+        client.WaitFor("[Radio 4W => (rxc-5, txc-4, rid-13, type-Radio)] joining tx to (conference:1003, status:Ok)");
+    }
+}
