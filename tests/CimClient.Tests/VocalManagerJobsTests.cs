@@ -11,7 +11,7 @@ public class VocalManagerJobsTests
     private const string Radio = "[Radio 2W => (c-2, rid-12, type-Radio)] Transition completed ";
 
     private static string Trigger(int resourceId, Trigger trigger)
-        => $"{{\"typeId\":{(int)MessageType.TriggerCimResource},\"to\":[\"client.id.1\"],\"cimResourceId\":{resourceId},\"trigger\":{(int)trigger}}}";
+        => PhoneJobsTests.Message(MessageType.TriggerCimResource, new { cimResourceId = resourceId, trigger = (int)trigger });
 
     [Fact]
     public void B3_B4_ARingIsAnsweredIntoTheConferenceAndTheFarEndHangsUp()
