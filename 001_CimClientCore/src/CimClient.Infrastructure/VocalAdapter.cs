@@ -381,7 +381,7 @@ public class VocalAdapter : ICimAdapter, VocalWrapper.ICallback
         SetCfg("ata_sample_record.limit", ataRecordSample.Limit);
         SetCfg("ata_sample_record.filename", ataRecordSample.Filename ?? "");
         SetCfg("ata_sample_record.enable", ataRecordSample.Enable);
-        return IsAtaRecording().ContinueWith(recording => recording.Result == ataRecordSample.Enable);
+        return Task.FromResult(IsAtaRecording().Result == ataRecordSample.Enable);
     }
 
     #endregion
