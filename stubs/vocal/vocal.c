@@ -9,7 +9,8 @@
  *   - lines "status svalue channel" (numbers, 0x.. allowed) written to the FIFO named by
  *     VOCAL_STATUS_FIFO: that is how a person or a test plays the device's side.
  * A DTMF status leaves its svalue (the digit) in the digit parameter, a VAD status sets the VAD-active
- * parameter, and off/on hook set/clear the hook bit of the codec GPIO parameter, as the board does;
+ * parameter, a remote disconnect sets the remote-disconnect flag and leaves its svalue in the hang-up
+ * status, and off/on hook set/clear the hook bit of the codec GPIO parameter, as the board does;
  * enabling the ATA sample recording (cfg ata_sample_record.*) writes a second of silence to its file.
  * After startup it reports registration success (200) for every channel whose
  * "{ch}__voip_provider_1.user_name" is set. system_board_id comes from VOCAL_BOARD_ID
@@ -40,6 +41,7 @@
 #define VCEVENT__STOP_TONE_GENERATOR 0x7E09
 #define VCEVENT__RESET_PHYSICAL_INTERFACE 0x7E0A
 #define VCEVENT__SET_IPBX_GAIN 0x7E0B
+#define VSTAT_IPBX_REMOTE_DISCONNECT 0x7F02
 #define VSTAT_IPBX_CALL_PROGRESSING 0x7F03
 #define VSTAT_IPBX_SIP_REGISTRATION_STATUS 0x7F04
 #define VSTAT_TELEPHONE_DEVICE_STATUS_CHANGED 0x7F08
@@ -57,6 +59,8 @@
 #define SIP_METHOD_INVITE 1
 /* Symlist indexes */
 #define PARM__API_DIAL_STRING 3
+#define PARM__API_REMOTE_DISCONNECT 8
+#define PARM__API_HANGUP_STATUS 15
 #define PARM__API_SIP_CALL_ID 17
 #define PARM__VOIP_DTMF_GENERATE_DIGIT 22
 #define PARM__VOIP_DTMF_RECEIVE_DIGIT 26
@@ -134,6 +138,10 @@ static void deliver(int status, int svalue, int channel)
         if (status == VCSTAT__EVENT_DTMF_TONE_DETECTED) set_param_int(STAT__DTMF_DETECT, channel, svalue);
         if (status == VCSTAT__RTP_DTMF_RECEIVED) set_param_int(PARM__VOIP_DTMF_RECEIVE_DIGIT, channel, svalue);
         if (status == VCSTAT__VAD_ON || status == VCSTAT__VAD_OFF) set_param_int(STAT__GENERIC_VAD_ACTIVE, channel, status == VCSTAT__VAD_ON);
+        if (status == VSTAT_IPBX_REMOTE_DISCONNECT) {
+            set_param_int(PARM__API_REMOTE_DISCONNECT, channel, 1);
+            set_param_int(PARM__API_HANGUP_STATUS, channel, svalue);
+        }
     }
     trace("status 0x%04x svalue 0x%04x channel %d\n", status, svalue, channel);
     if (status_cb) status_cb((unsigned short)channel, (unsigned short)status, (unsigned short)svalue);

@@ -19,6 +19,8 @@ public class PhoneJobsTests
         return message.ToString();
     }
 
+    public static readonly string ErrorTriggering = $"\"typeId\":{(int)MessageType.ErrorTriggeringCimResource},\"from\"";
+
     private static string Fire(Trigger trigger) => Message(MessageType.TriggerCimResource, new { cimResourceId = 11, trigger = (int)trigger });
 
     private static (ArtemisServer, CimClientProgram) OnCall()
@@ -40,8 +42,9 @@ public class PhoneJobsTests
             Assert.Contains(Phone + "Transition completed [Idle] => (PickUp) => [PickingUp]", client.Output);
             Assert.Contains(Phone + "activating for outgoing call (conference#:1001", client.Output);
 
-            artemis.Send(Fire(Trigger.Answer));
-            artemis.WaitFor($"\"cimResourceId\":11,\"state\":{(int)CimResourceState.OnCall},\"trigger\":{(int)Trigger.Answer},\"typeId\":{(int)MessageType.ErrorTriggeringCimResource}");
+            artemis.Send(Fire(Trigger.PickUp));
+            artemis.WaitFor($"\"cimResourceId\":11,\"state\":{(int)CimResourceState.OnCall},\"trigger\":{(int)Trigger.PickUp},\"typeId\":{(int)MessageType.ErrorTriggeringCimResource}");
+            Assert.Single(artemis.Messages, m => m.Contains(ErrorTriggering));
         }
     }
 
@@ -61,6 +64,10 @@ public class PhoneJobsTests
         client.Report(VocalWrapper.VSTAT_MEDIA_SESSION_STATUS_CHANGED, VocalWrapper.VOIP_API_MEDIA_ACTIVE_BIT, 0);
         client.WaitFor(Phone + "Transition completed [RingingIn] => (AnsweredInParallel) => [OnCall]");
         client.WaitFor(Phone + "vocal trigger ConnectToSip");
+        client.WaitFor(Phone + "transition Error (PickedUp) => (OnCall)");
+        artemis.Send(Fire(Trigger.HangUp));
+        artemis.WaitFor("\"trigger\":15,\"previousState\":8,\"currentState\":2");
+        Assert.DoesNotContain(artemis.Messages, m => m.Contains(ErrorTriggering));
     }
 
     [Fact]
@@ -127,6 +134,11 @@ public class PhoneJobsTests
             client.WaitFor(Phone + "Transition completed [HangingUp] => (HungUp) => [Idle]");
             artemis.Send(Message(MessageType.FlashLine, new { opId = 5, cimResourceId = 11 }));
             artemis.WaitFor("\"vocalErrorCode\":\"-1\",\"error\":{\"message\":\"Vocal hook flash error -1\",\"type\":1}");
+
+            artemis.Send(Fire(Trigger.PickUp));
+            client.WaitFor(Phone + "Transition completed [PickingUp] => (PickedUp) => [OnCall]", 2);
+            client.Report(VocalWrapper.VSTAT_IPBX_REMOTE_REJECT, 408, 0);
+            client.WaitFor(Phone + "Transition completed [HangingUp] => (HungUp) => [Idle]", 2);
         }
     }
 }

@@ -24,7 +24,7 @@ public class RadioJobsTests
         client.WaitFor(Radio + "RingingIn caching PTT state");
         artemis.Send(Message(MessageType.TriggerCimResource, new { cimResourceId = 12, trigger = (int)Trigger.Answer }));
         client.WaitFor(Radio + "PTT was pressed while RingingIn (state: OnCall)");
-        client.WaitFor(Radio + "playing guard tones (3 -5 0 2175 -13  1950 -20  2175 -30 250 1  40 1  0)");
+        client.WaitFor(Radio + "playing guard tones (3 -5 0 2175 -13  1200 -10  2175 -30 250 1  60 1  0)");
 
         artemis.Send(Ptt(false));
         client.WaitFor(Radio + "stopping guard tones");
@@ -40,7 +40,7 @@ public class RadioJobsTests
         using var client = new CimClientProgram(artemis).Ready();
         string Changed(int channel, string name, int reason)
             => $"\"cimResourceId\":12,\"radioChannelId\":{channel},\"radioChannelName\":{name},\"reason\":{reason},\"typeId\":{(int)MessageType.RadioChannelChanged}";
-        artemis.WaitFor(Changed(0, "null", 3));
+        artemis.WaitFor(Changed(1, "\"Channel 1\"", 3));
         Assert.Contains(Radio + "RadioChannel playing tone (2 -4 0 2175 -13  1200 -10 250 1  300 -1)", client.Output);
 
         artemis.Send(Message(MessageType.ChangeRadioChannel, new { cimId = 1, cimResourceId = 12, radioChannelId = 2, radioChannelName = "Channel 2" }));

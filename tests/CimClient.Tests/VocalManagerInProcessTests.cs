@@ -12,17 +12,16 @@ using vocal_tellaro_gateway;
 
 namespace CimClient.Tests;
 
-/// <summary>VocalManager called directly, joined to the real services and adapter as Program joins them (B19, B20).</summary>
+/// <summary>B19: the program started in simulation mode, without the SDK; B20: VocalManager called directly, joined to the real services and adapter as Program joins them.</summary>
 public class VocalManagerInProcessTests
 {
-    private static ServiceProvider Services(string artemisUrl, bool simulation)
+    private static ServiceProvider Services(string artemisUrl)
     {
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Artemis:ServiceUrl"] = artemisUrl,
-            ["Artemis:ApiKey"] = "key",
-            ["System:IsSimulationMode"] = simulation.ToString()
+            ["Artemis:ApiKey"] = "key"
         }).Build());
         services.AddLogging();
         services.AddMediatR(configuration => configuration.RegisterServicesFromAssemblyContaining<StateService>());
@@ -36,27 +35,27 @@ public class VocalManagerInProcessTests
     }
 
     [Fact]
-    public async Task B19_SimulationModeBringsTheResourcesToIdleWithoutTheBoard()
+    public void B19_SimulationModeBringsTheResourcesToIdleWithoutTheBoard()
     {
         using var artemis = new ArtemisServer();
-        await using var services = Services(artemis.Url, simulation: true);
-        var trace = new List<string>();
-        services.GetRequiredService<ICimAdapter>().OnLogMessage += (_, message, _) => { lock (trace) trace.Add(message); return Task.CompletedTask; };
-        var state = (StateService)services.GetRequiredService<IStateService>();
-        Assert.True(await state.GetCimConfigFromArtemisServer());
+        var ownFolder = Path.Combine(RunningProgram.Root, "001_CimClientCore", Path.GetRelativePath(Path.Combine(RunningProgram.Root, "tests/CimClient.Tests"), AppContext.BaseDirectory));
+        Assert.False(File.Exists(Path.Combine(ownFolder, "libvocal.so")));
+        using var client = new RunningProgram(Path.Combine(ownFolder, "CimClient.dll"), environment: new()
+        {
+            ["Artemis__ServiceUrl"] = artemis.Url,
+            ["System__IsSimulationMode"] = "true",
+            ["LD_LIBRARY_PATH"] = ""
+        });
 
-        Assert.True(await services.GetRequiredService<IVocalManager>().Initialize());
-
-        Assert.All(state.CimResources, resource => Assert.Equal(CimResourceState.Idle, resource.CurrentCimResourceState));
-        Assert.All(state.CimResources, resource => Assert.True(resource.SipRegistered));
-        Assert.Empty(trace);
+        artemis.WaitFor("\"previousState\":1,\"currentState\":2", 3);
+        Assert.All(new[] { 11, 12, 13 }, resource => Assert.Single(artemis.Messages, m => m.Contains($"\"cimResourceId\":{resource},") && m.Contains("\"currentState\":2")));
     }
 
     [Fact]
     public async Task B20_TheChannelCallsReachTheBoard()
     {
         using var artemis = new ArtemisServer();
-        await using var services = Services(artemis.Url, simulation: false);
+        await using var services = Services(artemis.Url);
         var trace = new List<string>();
         services.GetRequiredService<ICimAdapter>().OnLogMessage += (_, message, _) => { lock (trace) trace.Add(message); return Task.CompletedTask; };
         await ((StateService)services.GetRequiredService<IStateService>()).GetCimConfigFromArtemisServer();

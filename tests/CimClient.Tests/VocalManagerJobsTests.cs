@@ -33,15 +33,16 @@ public class VocalManagerJobsTests
     }
 
     [Fact]
-    public void B9_VoiceOnTheRadioRingsInAndAnAlertSequenceIsReported()
+    public void B9_VoiceOnTheRadioRingsInAndAlertSequencesAreReported()
     {
-        using var artemis = new ArtemisServer();
+        using var artemis = new ArtemisServer(config => config["resources"]![1]!["csvAlertDtmfSequences"] = "123#,*9");
         using var client = new CimClientProgram(artemis).Ready();
 
-        foreach (var digit in new[] { VocalWrapper.DTMF__DIGIT_1, VocalWrapper.DTMF__DIGIT_2, VocalWrapper.DTMF__DIGIT_3, VocalWrapper.DTMF__DIGIT_POUND })
+        foreach (var digit in new[] { VocalWrapper.DTMF__DIGIT_STAR, VocalWrapper.DTMF__DIGIT_9, VocalWrapper.DTMF__DIGIT_1, VocalWrapper.DTMF__DIGIT_2, VocalWrapper.DTMF__DIGIT_3, VocalWrapper.DTMF__DIGIT_POUND })
         {
             client.Report(VocalWrapper.VCSTAT__EVENT_DTMF_TONE_DETECTED, digit, 2);
         }
+        artemis.WaitFor("\"cimResourceId\":12,\"cimResourceName\":\"Radio 2W\",\"dtmfSequence\":\"*9\",\"typeId\":23");
         artemis.WaitFor("\"cimResourceId\":12,\"cimResourceName\":\"Radio 2W\",\"dtmfSequence\":\"123#\",\"typeId\":23");
 
         client.Report(VocalWrapper.VCSTAT__VAD_ON, 0, 2).Report(VocalWrapper.VCSTAT__VAD_OFF, 0, 2);
@@ -61,5 +62,10 @@ public class VocalManagerJobsTests
         client.WaitFor("call progress tone delay timer elapsed for BusyTone");
         client.WaitFor(Phone + "[HangingUp] => (HungUp) => [Idle]");
         Assert.Contains("call progress tone detection status: ContinuousTone", client.Output);
+        client.Report(VocalWrapper.VPSTAT__CP_BUSY_FOUND, 0, 0);
+        client.WaitFor("[Phone 1 => (c-0, rid-11, type-Phone)] transition Error (HangUp) => (Idle)");
+        artemis.Send(Trigger(11, Core.State.Trigger.PickUp));
+        client.WaitFor(Phone + "[PickingUp] => (PickedUp) => [OnCall]", 2);
+        Assert.DoesNotContain(artemis.Messages, m => m.Contains(PhoneJobsTests.ErrorTriggering));
     }
 }

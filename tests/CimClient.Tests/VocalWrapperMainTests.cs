@@ -186,7 +186,7 @@ public class VocalWrapperMainTests
         using var menu = new VocalMenu(Cim);
         menu.Report(VocalWrapper.VSTAT_IPBX_CALL_RINGING, 0, 0).WaitFor("Incoming Call");
         menu.Report(VocalWrapper.VSTAT_IPBX_CALL_PROGRESSING, 0x2000, 1).WaitFor("Outgoing call connected");
-        menu.Report(VocalWrapper.VSTAT_IPBX_REMOTE_DISCONNECT, 0, 1).WaitFor("Call Disconnected");
+        menu.Report(VocalWrapper.VSTAT_IPBX_REMOTE_DISCONNECT, 486, 1).WaitFor("Far side hung up\n    cause: 486");
         menu.Report(VocalWrapper.VSTAT_IPBX_SIP_REGISTRATION_STATUS, 403, 2).WaitFor("VOIP Provider 3:1 error while registering: 403");
         menu.Report(VocalWrapper.VCSTAT__EVENT_DTMF_TONE_DETECTED, VocalWrapper.DTMF__DIGIT_POUND, 2).WaitFor("Local DTMF tone '#' is ON");
         menu.Report(VocalWrapper.VPSTAT__TONE_DETECTOR_EVENT, 0x4, 2).WaitFor("Detected tone '1200 Hz' ON - channel 3");

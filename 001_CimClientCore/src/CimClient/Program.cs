@@ -37,5 +37,11 @@ builder.Services.AddSingleton<IVocalManager, VocalManager>();
 var host = builder.Build();
 
 new Thread(() => new DeviceWatcher()) { IsBackground = true }.Start();
-await host.Services.GetRequiredService<IVocalManager>().InitializeAsync();
+var vocalManager = host.Services.GetRequiredService<IVocalManager>();
+if (bool.TryParse(builder.Configuration["System:IsSimulationMode"], out var isSimulationMode) && isSimulationMode)
+{
+    await host.Services.GetRequiredService<IStateService>().Initialize();
+    await vocalManager.Initialize();
+}
+else await vocalManager.InitializeAsync();
 await host.RunAsync();

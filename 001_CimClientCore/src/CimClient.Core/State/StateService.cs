@@ -110,10 +110,9 @@ public class StateService : IStateService
         CimResources.Clear();
         cimConfig.Resources.ForEach(resource =>
         {
-            resource.TransitionError += async (state, trigger) =>
+            resource.TransitionError += (state, trigger) =>
             {
                 _logger.LogInformation($"{resource.GetChannelInfo()} transition Error ({trigger}) => ({state})");
-                await _client.Messaging.SendErrorTriggeringCimResource(resource, state, trigger);
             };
             resource.Logger = _cimResourceLogger;
             CimResources.Add(resource);
@@ -297,7 +296,8 @@ public class StateService : IStateService
             DialString = message.DialString
         };
 
-        await Fire(triggerCommand, cimResource);
+        if (await Fire(triggerCommand, cimResource) == null && message.Trigger != Trigger.PlaceOnHold)
+            await _client.Messaging.SendErrorTriggeringCimResource(cimResource, cimResource.CurrentCimResourceState, message.Trigger);
     }
 
     private async Task OnPttStateChangedMessage(PttStateChanged message)

@@ -232,6 +232,7 @@ namespace CimClient.Core.Vocal
 			{
 				_logger.LogInformation(cimResource.GetChannelInfo() +
 				                       $" OnFlashLine sending ErrorFlashingLine message (VocalErrorCode: {response.ResultCode})");
+				cimResource.FlashingLine = false;
 				await _client.Messaging.ErrorFlashingLine(new ErrorFlashingLine
 				{
 					OpId = flashLine.OpId,

@@ -91,7 +91,7 @@ public partial class VocalManager : IVocalManager
             var regex = string.Join("|",
             csvAlertDtmfSequences
             .Where(ads => !string.IsNullOrEmpty(ads.Trim()))
-            .Select(ads => $"({ads.Trim()})"));
+            .Select(ads => $"({Regex.Escape(ads.Trim())})"));
             var matchedAlertDtmfSequence =
             Regex.Match(cimResource.IncomingDtmfDigits, regex).Value;
             _logger.LogDebug($"{cimResource.GetChannelInfo()} dtmf detected currentDtmfDigits:{cimResource.IncomingDtmfDigits}, matchedSequence:{matchedAlertDtmfSequence}, regex:{regex}");

@@ -548,6 +548,7 @@ namespace CimClient.Core.Api.Configs.Cim
 
         private void PopulateRadioChannelFromList()
         {
+            SelectedRadioChannelId ??= DefaultRadioChannelId;
             if (DefaultRadioChannelId > 0)
                 DefaultRadioChannel = RadioChannels.Find(rc => rc.Id == DefaultRadioChannelId);
             if (SelectedRadioChannelId > 0)
