@@ -35,7 +35,11 @@ public class VocalManagerJobsTests
     [Fact]
     public void B9_VoiceOnTheRadioRingsInAndAlertSequencesAreReported()
     {
-        using var artemis = new ArtemisServer(config => config["resources"]![1]!["csvAlertDtmfSequences"] = "123#,*9");
+        using var artemis = new ArtemisServer(config =>
+        {
+            config["resources"]![1]!["csvAlertDtmfSequences"] = "123#,*9";
+            config["resources"]![1]!["incomingCallDelayInMs"] = 1000;
+        });
         using var client = new CimClientProgram(artemis).Ready();
 
         foreach (var digit in new[] { VocalWrapper.DTMF__DIGIT_STAR, VocalWrapper.DTMF__DIGIT_9, VocalWrapper.DTMF__DIGIT_1, VocalWrapper.DTMF__DIGIT_2, VocalWrapper.DTMF__DIGIT_3, VocalWrapper.DTMF__DIGIT_POUND })
@@ -48,6 +52,16 @@ public class VocalManagerJobsTests
         client.Report(VocalWrapper.VCSTAT__VAD_ON, 0, 2).Report(VocalWrapper.VCSTAT__VAD_OFF, 0, 2);
         client.WaitFor(Radio + "[Idle] => (RingInStarted) => [RingingIn]");
         Assert.Contains("[Radio 2W => (c-2, rid-12, type-Radio)] incoming answered (status:Ok)", client.Output);
+
+        // the voice still on the radio when the call is hung up rings in again
+        artemis.Send(Trigger(12, Core.State.Trigger.Answer));
+        client.WaitFor(Radio + "[Answering] => (Answered) => [OnCall]");
+        client.Report(VocalWrapper.VCSTAT__VAD_ON, 0, 2);
+        client.WaitFor("[Radio 2W => (c-2, rid-12, type-Radio)] speech status changed (status:On)", 2);
+        artemis.Send(Trigger(12, Core.State.Trigger.HangUp));
+        client.WaitFor("[Radio 2W => (c-2, rid-12, type-Radio)] Radio was in speech state when hanging up the call");
+        client.Report(VocalWrapper.VCSTAT__VAD_OFF, 0, 2);
+        client.WaitFor(Radio + "[Idle] => (RingInStarted) => [RingingIn]", 2);
     }
 
     [Fact]

@@ -151,7 +151,7 @@ public class VocalWrapperMainTests
             cim.WaitFor("Starting LCD stress test");
             cim.Choose("LCD", "6").Quit();
 
-            Assert.Contains("  15: 0.100", cim.Output);
+            Assert.Contains("  15: 0.00\n", cim.Output);
             Assert.Contains("I2C API only supported on OPIM board", cim.Output);
             Assert.Contains($"vocal_voipapi_set_led({VocalWrapper.CIM_LED__CHANNEL_R}, 2, 1)", cim.Log);
             Assert.Contains("LCD Size: (4 x 20)", cim.Output);

@@ -41,6 +41,7 @@ namespace CimClient.Core.Loggers
             var timestampFormatted = timestamp.ToString(_formatterOptions.TimestampFormat);
 
             textWriter.WriteLine($"{timestampFormatted}|{logLevelColors.BackgroundString ?? ""}{logLevelColors.ForegroundString ?? ""}{logLevel.ToUpper()}{_resetColor}|{logEntry.Category}|{message}");
+            if (logEntry.Exception != null) textWriter.WriteLine(logEntry.Exception.ToString());
         }
 
         private DateTime GetCurrentDateTime() => _formatterOptions.UseUtcTimestamp ? DateTime.UtcNow : DateTime.Now;

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text.Json;
 using CimClient.Core.Api.Configs.Cim;
@@ -22,7 +23,7 @@ public class MessagingService : IMessagingService
     private readonly IMediator _mediator;
     private HubConnection? _connection;
     private List<string> JoinedGroups { get; } = [];
-    private Dictionary<string, ConferenceChannelTransferred?> ConferenceChannelTransferred { get; set; } = new();
+    private ConcurrentDictionary<string, ConferenceChannelTransferred?> ConferenceChannelTransferred { get; set; } = new();
 
     public MessagingService(IConfiguration configuration, ILogger<MessagingService> logger, IMediator mediator)
     {
@@ -57,8 +58,9 @@ public class MessagingService : IMessagingService
         try
         {
             await _connection.InvokeAsync("JoinGroups", new JoinGroupRequest { GroupNames = groupNames });
-            JoinedGroups.RemoveAll(groupNames.Contains);
-            JoinedGroups.AddRange(groupNames);
+            var groups = groupNames.ToList();
+            JoinedGroups.RemoveAll(groups.Contains);
+            JoinedGroups.AddRange(groups);
             return true;
         }
         catch (Exception e)
@@ -157,15 +159,14 @@ public class MessagingService : IMessagingService
         var maxWaitTime = 2000;
 
         _logger.LogInformation($"Waiting for Conference transferred response for (cid: {transferConferenceChannel.CorrelationId}, addr:{transferConferenceChannel.ResourceSipAddress})");
-        while (ConferenceChannelTransferred[transferConferenceChannel.ResourceSipAddress] == null && maxWaitTime >= 0)
+        while (ConferenceChannelTransferred.GetValueOrDefault(transferConferenceChannel.ResourceSipAddress) == null && maxWaitTime >= 0)
         {
             await Task.Delay(10);
             maxWaitTime -= 10;
         }
 
         _logger.LogInformation($"Finish waiting for Conference transferred response for (cid:{transferConferenceChannel.CorrelationId}, addr:{transferConferenceChannel.ResourceSipAddress})");
-        var transferred = ConferenceChannelTransferred[transferConferenceChannel.ResourceSipAddress];
-        ConferenceChannelTransferred.Remove(transferConferenceChannel.ResourceSipAddress);
+        ConferenceChannelTransferred.TryRemove(transferConferenceChannel.ResourceSipAddress, out var transferred);
 
         return transferred != null;
     }
@@ -580,9 +581,9 @@ public class MessagingService : IMessagingService
                 }
             }
         }
-        catch (Exception)
+        catch (Exception e)
         {
-            // ignored
+            _logger.LogError(e, "Error updating OS: " + e.Message);
         }
         
         _logger.LogInformation("Failed updating OS restarting app");

@@ -23,6 +23,8 @@ public class ArtemisRestClient : RestClient, INotificationHandler<SettingsUpdate
     public Task Handle(SettingsUpdated notification, CancellationToken cancellationToken)
     {
         UpdateSettings();
+        DefaultParameters.RemoveParameter("X-Api-Key");
+        AddDefaultParameter(new HeaderParameter("X-Api-Key", ApiKey));
         return Task.CompletedTask;
     }
 

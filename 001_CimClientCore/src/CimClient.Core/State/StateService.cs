@@ -100,12 +100,12 @@ public class StateService : IStateService
     public async Task<bool> GetCimConfigFromArtemisServer()
     {
         var cimConfig = await _mediator.Send(new GetCimConfig());
-        CimConfig = cimConfig;
         if (cimConfig == null)
         {
             _logger.LogError("Failed to get config from artemis server");
             return false;
         }
+        CimConfig = cimConfig;
 
         CimResources.Clear();
         cimConfig.Resources.ForEach(resource =>
@@ -167,9 +167,7 @@ public class StateService : IStateService
 
         if (!success) return false;
 
-        await ConfigureMessagingService();
-
-        return true;
+        return await ConfigureMessagingService();
     }
 
     public async Task<bool> ReInitialize()
@@ -246,7 +244,7 @@ public class StateService : IStateService
         return transition;
     }
 
-    private async Task ConfigureMessagingService()
+    private async Task<bool> ConfigureMessagingService()
     {
         _client.Messaging.OnTriggerCimResourceMessage += OnMessagingTriggerCimResourceMessage;
         _client.Messaging.OnPttStateChangedMessage += OnPttStateChangedMessage;
@@ -263,11 +261,12 @@ public class StateService : IStateService
         if (!await _client.Messaging.Connect(cimId))
         {
             _logger.LogError("Error connecting to SignalR server");
-            return;
+            return false;
         }
 
         _logger.LogInformation("Connected to SignalR");
         await _client.Messaging.JoinGroups(GetSignalRGroups());
+        return true;
     }
 
     private List<string> GetSignalRGroups()

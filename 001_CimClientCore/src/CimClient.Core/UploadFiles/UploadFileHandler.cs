@@ -46,7 +46,7 @@ namespace CimClient.Core.Api.UploadFiles
             _logger.LogInformation($"Failed to UploadFile: ({response.ErrorMessage} => {response.Content})");
             _logger.LogDebug(response.ErrorException?.StackTrace);
 
-            return response.Data;
+            return null;
         }
     }
 }

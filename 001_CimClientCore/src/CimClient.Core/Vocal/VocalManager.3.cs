@@ -21,7 +21,7 @@ namespace CimClient.Core.Vocal
             if (cimConfig == null) return false;
 
             // unregister from the gateway if we were previously running
-            _stateService.CimConfig?.Resources.ForEach(resource => _stateService.Fire(new TriggerCommand(Trigger.Unregistered), resource));
+            _stateService.CimConfig?.Resources.ForEach(resource => _stateService.Fire(new TriggerCommand(Trigger.Unregistered), resource).Wait());
 
             // initialize timer dictionaries
             _guardToneTimers.Clear();

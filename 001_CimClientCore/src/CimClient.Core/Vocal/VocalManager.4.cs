@@ -128,6 +128,10 @@ public partial class VocalManager : IVocalManager
                 cimResource.StartAlertDtmfSequenceResetTimer();
             }
         }
+        catch (Exception e)
+        {
+            _logger.LogError($"{cimResource.GetChannelInfo()} error handling dtmf detected: " + e.Message);
+        }
         finally
         {
             cimResource.IncomingDtmfSemaphoreSlim.Release();

@@ -43,7 +43,6 @@ public partial class VocalManager : IVocalManager
         _vocal.OnLogMessage += AddToLogAsync;
     }
 
-    private Task StartRadioIncomingDelayTimerTask { get; set; }
     private bool VocalInitialized { get; set; }
 
     public async Task<bool> Initialize()
@@ -62,7 +61,11 @@ public partial class VocalManager : IVocalManager
             _logger.LogWarning($"Initializing system board {i + 1} of {_stateService.CimConfig.Resources.Count}");
 
             var status = await _vocal.Initialize(_stateService.CimConfig);
-            if (status != ErrorType.Ok && status != ErrorType.AlreadyInitialized) break;
+            if (status != ErrorType.Ok && status != ErrorType.AlreadyInitialized)
+            {
+                success = false;
+                break;
+            }
 
             if (status == ErrorType.AlreadyInitialized)
                 _logger.LogWarning("Vocal SDK is already initialized");
@@ -149,7 +152,7 @@ public partial class VocalManager : IVocalManager
         var oldConfig = _stateService.CimConfig;
         oldConfig?.Resources.ForEach(resource =>
         {
-            _stateService.Fire(new TriggerCommand(Trigger.Unregistered), resource);
+            _stateService.Fire(new TriggerCommand(Trigger.Unregistered), resource).Wait();
         });
 
         if (updateConfig.UpdatingOs) return true;

@@ -112,6 +112,7 @@ namespace CimClient.Core.Api.Configs.Cim
         public bool IsRelayClosureOnPttEnabled { get; set; } = false;
 
         public bool RadioIncomingDelayTimerStarted { get; set; }
+        public Task StartRadioIncomingDelayTimerTask { get; set; }
 
         public string OutgoingDtmfDigits { get; set; } = string.Empty;
 

@@ -52,6 +52,7 @@ public class SettingsHelpers
         {
             // continue with the procress, moving down the tree
             var nextSection = remainingSections[1];
+            if (jsonObj[currentSection] == null) jsonObj[currentSection] = new JObject();
             SetValueRecursively(nextSection, jsonObj[currentSection], value);
         }
         else
@@ -64,8 +65,8 @@ public class SettingsHelpers
             }
             else
             {
-                // otherwise serialize the value and insert it as an object
-                jsonObj[currentSection] = JsonConvert.DeserializeObject<JObject>(JsonConvert.SerializeObject(value));
+                // otherwise serialize the value and insert it as a json token (an object or a plain value)
+                jsonObj[currentSection] = JsonConvert.DeserializeObject<JToken>(JsonConvert.SerializeObject(value));
             }
         }
     }

@@ -76,22 +76,22 @@ public partial class VocalManager : IVocalManager
 
                         try
                         {
-                            StartRadioIncomingDelayTimerTask = StartRadioIncomingDelayTimer(cimResource, channelId);
-                            await StartRadioIncomingDelayTimerTask;
+                            cimResource.StartRadioIncomingDelayTimerTask = StartRadioIncomingDelayTimer(cimResource, channelId);
+                            await cimResource.StartRadioIncomingDelayTimerTask;
                         }
                         catch (Exception)
                         {
                         }
 
-                        if (StartRadioIncomingDelayTimerTask != null &&
-                            StartRadioIncomingDelayTimerTask.IsCompletedSuccessfully)
+                        if (cimResource.StartRadioIncomingDelayTimerTask != null &&
+                            cimResource.StartRadioIncomingDelayTimerTask.IsCompletedSuccessfully)
                         {
                             cimResource.StopAutoHangupRestartTimer();
                             RadioStopAutoHangupTimer(cimResource);
                             StopRadioIncomingCallTimer(channelId);
                         }
 
-                        StartRadioIncomingDelayTimerTask = null;
+                        cimResource.StartRadioIncomingDelayTimerTask = null;
                         break;
 
                     case SpeechStatus.Off:
@@ -100,11 +100,10 @@ public partial class VocalManager : IVocalManager
                         cimResource.SpeechStatus = SpeechStatus.Off;
 
 
-                        if (StartRadioIncomingDelayTimerTask != null &&
-                            !StartRadioIncomingDelayTimerTask.IsCompleted)
+                        if (cimResource.StartRadioIncomingDelayTimerTask != null &&
+                            !cimResource.StartRadioIncomingDelayTimerTask.IsCompleted)
                         {
                             _logger.LogInformation($"{cimResource.GetChannelInfo()} disposing StartRadioIncomingDelayTimerTask");
-                            StartRadioIncomingDelayTimerTask.Dispose();
                             SetAtaRecording(cimResource, false, false);
                             StopRadioIncomingDelayTimer(channelId, cimResource);
                         }

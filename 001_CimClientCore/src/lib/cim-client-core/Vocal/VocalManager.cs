@@ -306,7 +306,7 @@ namespace CimClient.Core.Vocal
                 else
                     await _stateService.Fire(new TriggerCommand(Trigger.HangingUpFailed), cimResource);
                 cimResource.TxChannel.OnCall = false;
-                CheckAndTriggerRadioSpeechStateChange(cimResource);
+                await CheckAndTriggerRadioSpeechStateChange(cimResource);
                 return;
             }
 
@@ -322,10 +322,10 @@ namespace CimClient.Core.Vocal
                 await _stateService.Fire(new TriggerCommand(Trigger.HungUp), cimResource);
             else
                 await _stateService.Fire(new TriggerCommand(Trigger.HangingUpFailed), cimResource);
-            CheckAndTriggerRadioSpeechStateChange(cimResource);
+            await CheckAndTriggerRadioSpeechStateChange(cimResource);
         }
 
-        private async void CheckAndTriggerRadioSpeechStateChange(CimResource cimResource)
+        private async Task CheckAndTriggerRadioSpeechStateChange(CimResource cimResource)
         {
             if (cimResource.Type != ResourceType.Radio)
                 return;
@@ -333,13 +333,13 @@ namespace CimClient.Core.Vocal
             bool isVadActive = await _vocal.IsVadActive((int)cimResource.RxChannel.EamChannelId);
             _logger.LogInformation(
                 $"{cimResource.GetChannelInfo()} current SpeechStatus: {cimResource.SpeechStatus}, isVadActive:{isVadActive}");
-            if (cimResource.SpeechStatus != SpeechStatus.SILENCE)
+            if (cimResource.SpeechStatus != SpeechStatus.SPEECH)
                 return;
             cimResource.SpeechStatus = SpeechStatus.SPEECH;
             _logger.LogInformation(
                 cimResource.GetChannelInfo() + " Radio was in speech state when hanging up the call");
             OnSpeechStateChanged((int)cimResource.RxChannel.EamChannelId,
-                isVadActive ? SpeechStatus.SILENCE : SpeechStatus.SPEECH);
+                isVadActive ? SpeechStatus.SPEECH : SpeechStatus.SILENCE);
         }
 
         private void RadioStopAutoHangupTimer(CimResource cimResource)

@@ -1038,7 +1038,7 @@ namespace vocal_tellaro_gateway
 				return 0;
 			}
 
-			for (int channel=0; channel < 16; channel++)
+			for (int channel=0; channel < channel_count; channel++)
 			{
 				if (type == VocalWrapper.RADIO_CONTROL_TYPE_VAD)
 				{
@@ -1056,7 +1056,7 @@ namespace vocal_tellaro_gateway
 
 		private int MenuOffAllRadioControl()
 		{
-			for (int channel=0; channel < 16; channel++)
+			for (int channel=0; channel < channel_count; channel++)
 			{
 				vocal.StopRadioControl(channel);
 				Thread.Sleep(250);
@@ -1082,7 +1082,7 @@ namespace vocal_tellaro_gateway
 				enable = false;
 			}
 
-			for (int channel=0; channel < 16; channel++)
+			for (int channel=0; channel < channel_count; channel++)
 			{
 				vocal.SetCfgParameter( $"{channel}_voip_echo_canceller_enable", enable?"1":"0" );
 				Thread.Sleep(250);
@@ -1109,7 +1109,7 @@ namespace vocal_tellaro_gateway
 				enable = false;
 			}
 
-			for (int channel=0; channel < 16; channel++)
+			for (int channel=0; channel < channel_count; channel++)
 			{
 				vocal.SetCfgParameter( $"{channel}_voip_agc_enable", enable?"1":"0" );
 				Thread.Sleep(250);
@@ -1135,7 +1135,7 @@ namespace vocal_tellaro_gateway
 				phone = false;
 			}
 
-			for (int channel=0; channel < 16; channel++)
+			for (int channel=0; channel < channel_count; channel++)
 			{
 				string key = $"{channel}__voip_provider_1";
 				if (phone)
@@ -1317,6 +1317,10 @@ namespace vocal_tellaro_gateway
 		private int MenuAudioDelay()
 		{
 			int channel = MenuGetChannel();
+			if (channel < 0)
+			{
+				return -1;
+			}
 
 			Console.Write("TX Delay (ms): ");
 			int delay;
@@ -1508,9 +1512,9 @@ namespace vocal_tellaro_gateway
 			for (; i < channel_count; i++)
 			{
 				short x = (short)vocal.GetIntParameter(VocalWrapper.Symlist.stat__tx_level_dbm, i);
-				int a = x >> 8;
-				int b = 100 - (((x & 0xFF) * 100) >> 8);
-				Console.Write("  {0}: {1}.{2}\n", i, a, b);
+				int a = Math.Abs(x) >> 8;
+				int b = ((Math.Abs(x) & 0xFF) * 100) >> 8;
+				Console.Write("  {0}: {1}{2}.{3:D2}\n", i, x < 0 ? "-" : "", a, b);
 			}
 
 			Console.Write("RX\n");
@@ -1518,9 +1522,9 @@ namespace vocal_tellaro_gateway
 			for (; i < channel_count; i++)
 			{
 				short x = (short)vocal.GetIntParameter(VocalWrapper.Symlist.stat__rx_level_dbm, i);
-				int a = x >> 8;
-				int b = 100 - (((x & 0xFF) * 100) >> 8);
-				Console.Write("  {0}: {1}.{2}\n", i, a, b);
+				int a = Math.Abs(x) >> 8;
+				int b = ((Math.Abs(x) & 0xFF) * 100) >> 8;
+				Console.Write("  {0}: {1}{2}.{3:D2}\n", i, x < 0 ? "-" : "", a, b);
 			}
 
 			return 1;
@@ -1684,6 +1688,10 @@ namespace vocal_tellaro_gateway
 				else if (index == 3)
 				{
 					index = VocalWrapper.LED_OPRA_LCD_BACKLIGHT;
+				}
+				else
+				{
+					return 0;
 				}
 			}
 			else
@@ -2069,13 +2077,14 @@ namespace vocal_tellaro_gateway
 			return str.ToString();
 		}
 
-		static void LcdStressTestThreadProc(object obj)
+		void LcdStressTestThreadProc(object obj)
 		{
 			VocalWrapper vocal = (VocalWrapper)obj;
+			int backlight = BoardIsOPIM() ? VocalWrapper.LED_OPIM_LCD_BACKLIGHT : BoardIsOPRA() ? VocalWrapper.LED_OPRA_LCD_BACKLIGHT : VocalWrapper.LED_CIM_LCD_BACKLIGHT;
 
 			LcdStressTestRandom = new Random((int)(DateTime.Now.Ticks));
 
-			vocal.SetLed(VocalWrapper.LED_CIM_LCD_BACKLIGHT, 0, VocalWrapper.LED_ON);
+			vocal.SetLed(backlight, 0, VocalWrapper.LED_ON);
 			vocal.LcdStartup(VocalWrapper.LCD_CLEAR, VocalWrapper.LCD_CURSOR_ON);
 
 			while (!LcdStressTestStopFlag)
@@ -2090,7 +2099,7 @@ namespace vocal_tellaro_gateway
 				Thread.Sleep(100);
 			}
 
-			vocal.SetLed(VocalWrapper.LED_CIM_LCD_BACKLIGHT, 0, VocalWrapper.LED_OFF);
+			vocal.SetLed(backlight, 0, VocalWrapper.LED_OFF);
 			vocal.LcdShutdown();
 			LcdStressTestRandom = null;
 		}
@@ -2399,6 +2408,8 @@ namespace vocal_tellaro_gateway
 			{
 				if ((str[0] == 'q') || (str[0] == 'Q')) //quit
 					quit_flag = true;
+				else
+					Console.Write("Error: {0}\n", e.Message);
 			}
 
 			if (quit_flag == true)
