@@ -76,6 +76,7 @@ public class VocalManagerJobsTests
         client.WaitFor("call progress tone delay timer elapsed for BusyTone");
         client.WaitFor(Phone + "[HangingUp] => (HungUp) => [Idle]");
         Assert.Contains("call progress tone detection status: ContinuousTone", client.Output);
+        client.WaitFor("[Phone 1 => (c-0, rid-11, type-Phone)] hangup ring ignore timer started");
         client.Report(VocalWrapper.VPSTAT__CP_BUSY_FOUND, 0, 0);
         client.WaitFor("[Phone 1 => (c-0, rid-11, type-Phone)] transition Error (HangUp) => (Idle)");
         artemis.Send(Trigger(11, Core.State.Trigger.PickUp));
