@@ -48,8 +48,8 @@ public class ServiceJobsTests
 
         artemis.Dispose();
         client.WaitFor("SignalR Connection closed reconnecting...", timeoutMs: 90000);
+        Assert.True(SpinWait.SpinUntil(() => NewVocalLog(logLength).EndsWith("vocal_system_shutdown()\n"), 10000));
         Assert.Contains("vocal_voipapi_lcd_print('Disconnected", NewVocalLog(logLength));
-        Assert.EndsWith("vocal_system_shutdown()\n", NewVocalLog(logLength));
 
         using var back = new ArtemisServer(url);
         back.WaitFor("JoinGroups client 1: client.type.cim, client.id.1, broadcast", timeoutMs: 60000);
@@ -76,7 +76,7 @@ public class ServiceJobsTests
 
             using var restarted = new CimClientProgram(artemis).Ready();
             artemis.WaitFor($"Message from client 1 to [client.type.artemis-config]: {{\"typeId\":{(int)MessageType.Restarted},\"from\":\"client.id.1\"");
-            Assert.Contains("\"ApplicationRestarting\": false", File.ReadAllText(settings));
+            Assert.True(SpinWait.SpinUntil(() => File.ReadAllText(settings).Contains("\"ApplicationRestarting\": false"), 10000));
         }
         finally
         {
