@@ -10,6 +10,7 @@ public sealed class VocalMenu : RunningProgram
     })
     {
         WaitFor("q: Quit");
+        WaitFor("channel 16 state changed to 0x1"); // the board's first channel states, which the menu items read
     }
 
     public string Log => File.ReadAllText(Path.Combine(Folder, "vocal_mdm_log.x"));
