@@ -130,7 +130,7 @@ public class MessagingService : IMessagingService
 
     public async Task SendErrorTriggeringCimResource(CimResource resource, CimResourceState state, Trigger trigger)
     {
-        var transitionedMessage = new ErrorTriggeringCimResource
+        var errorMessage = new ErrorTriggeringCimResource
         {
             CimResourceId = resource.Id,
             State = state,
@@ -142,7 +142,7 @@ public class MessagingService : IMessagingService
             Version = 1,
             SendTime = DateTime.UtcNow
         };
-        await SendMessage(Serialize(transitionedMessage));
+        await SendMessage(Serialize(errorMessage));
     }
 
     public async Task<bool> SendTransferConferenceChannelMessage(int cimId, TransferConferenceChannel transferConferenceChannel)

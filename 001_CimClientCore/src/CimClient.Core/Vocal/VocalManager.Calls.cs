@@ -87,7 +87,7 @@ namespace CimClient.Core.Vocal
             _logger.LogInformation(
                 cimResource.GetChannelInfo() + " activating for outgoing call (conference#:" + cimResource.ConferenceChannel);
             var status =
-                await _vocal.DialSipAddress((int)cimResource.TxChannel.EamChannelId,
+                await _vocal.DialSipAddress(cimResource.TxChannel.EamChannelId,
                     cimResource.ConferenceChannel);
             if (status == ErrorType.OK)
             {
@@ -103,7 +103,7 @@ namespace CimClient.Core.Vocal
             {
                 cimResource.AnsweringInParallel = false;
                 _logger.LogInformation(cimResource.GetChannelInfo() + " answering in parallel sending dial tone lost event");
-                int responseCode = await _vocal.SendDialToneLostEvent((int)cimResource.RxChannel.EamChannelId);
+                int responseCode = await _vocal.SendDialToneLostEvent(cimResource.RxChannel.EamChannelId);
                 _logger.LogInformation(
                     $"{cimResource.GetChannelInfo()} answering in parallel dial tone lost event responseCode:{responseCode}");
             }
@@ -112,7 +112,7 @@ namespace CimClient.Core.Vocal
         private async Task HandleRadioConnectToSip(CimResource cimResource)
         {
             SetAtaRecording(cimResource, true, true);
-            StopRadioIncomingCallTimer((int)cimResource.RxChannel.EamChannelId);
+            StopRadioIncomingCallTimer(cimResource.RxChannel.EamChannelId);
             ErrorType status;
             if (cimResource.TxChannel.EamChannelId == cimResource.RxChannel.EamChannelId)
             {
@@ -122,7 +122,7 @@ namespace CimClient.Core.Vocal
                         cimResource.GetChannelInfo() + " activating for outgoing call (conference#:" + cimResource.ConferenceChannel + ")");
 
                     status =
-                        await _vocal.AnswerIncomingCall((int)cimResource.TxChannel.EamChannelId,
+                        await _vocal.AnswerIncomingCall(cimResource.TxChannel.EamChannelId,
                             cimResource.ConferenceChannel);
                     _logger.LogInformation(
                         $"{cimResource.GetChannelInfo()} activating for outgoing call (conference#:{cimResource.ConferenceChannel}, status:{status})");
@@ -146,10 +146,10 @@ namespace CimClient.Core.Vocal
                         cimResource.GetChannelInfo() + " activating tx for outgoing call (conference#:" + cimResource.ConferenceChannel + ")");
 
                     status =
-                        await _vocal.DialSipAddress((int)cimResource.TxChannel.EamChannelId,
+                        await _vocal.DialSipAddress(cimResource.TxChannel.EamChannelId,
                             cimResource.ConferenceChannel);
-                    await _vocal.SetVoiceDelay((int)cimResource.TxChannel.EamChannelId,
-                        (int)cimResource.TxChannel.VoiceTxDelayInMs);
+                    await _vocal.SetVoiceDelay(cimResource.TxChannel.EamChannelId,
+                        cimResource.TxChannel.VoiceTxDelayInMs);
                     
                     await StartNotchFilter(cimResource);
 
@@ -186,7 +186,7 @@ namespace CimClient.Core.Vocal
                 _logger.LogInformation(
                     cimResource.GetChannelInfo() + " activating rx for outgoing call (conference#:" + cimResource.ConferenceChannel + ")");
                 status =
-                    await _vocal.AnswerIncomingCall((int)cimResource.RxChannel.EamChannelId,
+                    await _vocal.AnswerIncomingCall(cimResource.RxChannel.EamChannelId,
                         cimResource.ConferenceChannel);
                 _logger.LogInformation(
                     $"{cimResource.GetChannelInfo()} activating rx for outgoing call (conference#:{cimResource.ConferenceChannel}, status:{status})");
@@ -202,7 +202,7 @@ namespace CimClient.Core.Vocal
                 return;
             }
 
-            if (!(cimResource.TxChannel.EamChannelId == cimResource.RxChannel.EamChannelId))
+            if (cimResource.TxChannel.EamChannelId != cimResource.RxChannel.EamChannelId)
             {
                 await UpdateVoiceGainParameters(cimResource.TxChannel);
             }
@@ -265,7 +265,7 @@ namespace CimClient.Core.Vocal
         private async Task HandlePhoneHangUp(CimResource cimResource)
         {
             _logger.LogInformation($"{cimResource.GetChannelInfo()} HangingUp");
-            ErrorType status = await _vocal.FxoHangUp((int)cimResource.TxChannel.EamChannelId);
+            ErrorType status = await _vocal.FxoHangUp(cimResource.TxChannel.EamChannelId);
             _logger.LogInformation($"{cimResource.GetChannelInfo()} HungUp (status:{status})");
             if (status == ErrorType.OK)
                 await _stateService.Fire(new TriggerCommand(Trigger.HungUp), cimResource);
@@ -285,7 +285,7 @@ namespace CimClient.Core.Vocal
             if (sharedTxUsedByRx == null || cimResource.TxChannel.OnCall)
             {
                 _logger.LogInformation($"{cimResource.GetChannelInfo()} HangingUp tx");
-                status = await _vocal.FxoHangUp((int)cimResource.TxChannel.EamChannelId);
+                status = await _vocal.FxoHangUp(cimResource.TxChannel.EamChannelId);
                 _logger.LogInformation($"{cimResource.GetChannelInfo()} HungUp tx (status: ({status})");
                 if (sharedTxUsedByRx != null && cimResource.TxChannel.OnCall)
                     sharedTxUsedByRxOnCall = true;
@@ -313,7 +313,7 @@ namespace CimClient.Core.Vocal
             if (sharedTxUsedByRxOnCall)
                 await HangupAndSwitchSharedTxUsedByRx(cimResource, true);
             _logger.LogInformation($"{cimResource.GetChannelInfo()} hanging up rx");
-            status = await _vocal.FxoHangUp((int)cimResource.RxChannel.EamChannelId);
+            status = await _vocal.FxoHangUp(cimResource.RxChannel.EamChannelId);
             ClearSharedTxChannelOnCallFlag(cimResource);
             _logger.LogInformation($"{cimResource.GetChannelInfo()} hung up rx (status:{status})");
             RadioStopAutoHangupTimer(cimResource);
@@ -330,7 +330,7 @@ namespace CimClient.Core.Vocal
             if (cimResource.Type != ResourceType.Radio)
                 return;
 
-            bool isVadActive = await _vocal.IsVadActive((int)cimResource.RxChannel.EamChannelId);
+            bool isVadActive = await _vocal.IsVadActive(cimResource.RxChannel.EamChannelId);
             _logger.LogInformation(
                 $"{cimResource.GetChannelInfo()} current SpeechStatus: {cimResource.SpeechStatus}, isVadActive:{isVadActive}");
             if (cimResource.SpeechStatus != SpeechStatus.SPEECH)
@@ -338,18 +338,18 @@ namespace CimClient.Core.Vocal
             cimResource.SpeechStatus = SpeechStatus.SPEECH;
             _logger.LogInformation(
                 cimResource.GetChannelInfo() + " Radio was in speech state when hanging up the call");
-            OnSpeechStateChanged((int)cimResource.RxChannel.EamChannelId,
+            OnSpeechStateChanged(cimResource.RxChannel.EamChannelId,
                 isVadActive ? SpeechStatus.SPEECH : SpeechStatus.SILENCE);
         }
 
         private void RadioStopAutoHangupTimer(CimResource cimResource)
         {
-            Timer timer = _radioAutoHangupTimers[(int)cimResource.RxChannel.EamChannelId];
+            Timer timer = _radioAutoHangupTimers[cimResource.RxChannel.EamChannelId];
             if (timer != null)
                 _logger.LogInformation(cimResource.GetChannelInfo() + " stopping AutoHangUpTimeout");
             timer?.Stop();
             timer?.Dispose();
-            _radioAutoHangupTimers[(int)cimResource.RxChannel.EamChannelId] = null;
+            _radioAutoHangupTimers[cimResource.RxChannel.EamChannelId] = null;
         }
 
         private async Task HangupRadio(CimResource cimResource, bool reInit = true)
@@ -359,9 +359,9 @@ namespace CimClient.Core.Vocal
             await Task.Delay((int)cimResource.IncomingCallDelayInMs);
             if(reInit)
                 cimResource.Hangup();
-            await _vocal.FxoStopTones((int)cimResource.RxChannel.EamChannelId);
+            await _vocal.FxoStopTones(cimResource.RxChannel.EamChannelId);
             StopGuardToneTimer(cimResource);
-            await _vocal.FxoSetPtt((int)cimResource.TxChannel.EamChannelId, false);
+            await _vocal.FxoSetPtt(cimResource.TxChannel.EamChannelId, false);
             await MuteStreamForFourWireRadio(cimResource, true, false);
             _logger.LogInformation(cimResource.GetChannelInfo() + " TakingOffHook");
             if (_isRadioSipConferencingForever)
@@ -370,8 +370,8 @@ namespace CimClient.Core.Vocal
             }
             else
             {
-                await _vocal.TakeResourceOffHook((int)cimResource.RxChannel.EamChannelId);
-                await _vocal.SetVoiceDelay((int)cimResource.RxChannel.EamChannelId, cimResource.RxChannel.VoiceTxDelayInMs,
+                await _vocal.TakeResourceOffHook(cimResource.RxChannel.EamChannelId);
+                await _vocal.SetVoiceDelay(cimResource.RxChannel.EamChannelId, cimResource.RxChannel.VoiceTxDelayInMs,
                 cimResource.GetRxChannelRxDelay());
 
                 await StartNotchFilter(cimResource);
@@ -381,18 +381,18 @@ namespace CimClient.Core.Vocal
         private void StopGuardToneTimer(CimResource cimResource)
         {
             _logger.LogInformation(cimResource.GetChannelInfo() + " stopping guard tone timer");
-            Timer timer = _guardToneTimers[(int)cimResource.TxChannel.EamChannelId];
+            Timer timer = _guardToneTimers[cimResource.TxChannel.EamChannelId];
             timer?.Stop();
             timer?.Dispose();
-            _guardToneTimers[(int)cimResource.TxChannel.EamChannelId] = null;
+            _guardToneTimers[cimResource.TxChannel.EamChannelId] = null;
         }
 
         private async Task StopRadioGuardTone(CimResource cimResource)
         {
             _logger.LogInformation(cimResource.GetChannelInfo() + " radio transmit timeout, stopping PTT and guard tones");
             StopGuardToneTimer(cimResource);
-            await _vocal.FxoSetPtt((int)cimResource.TxChannel.EamChannelId, false);
-            await _vocal.FxoStopTones((int)cimResource.TxChannel.EamChannelId);
+            await _vocal.FxoSetPtt(cimResource.TxChannel.EamChannelId, false);
+            await _vocal.FxoStopTones(cimResource.TxChannel.EamChannelId);
             await _client.Messaging.SendTransmitStoppedMessage(new TransmitStopped
             {
                 CimId = cimResource.CimId,
@@ -429,11 +429,11 @@ namespace CimClient.Core.Vocal
 
                 _logger.LogInformation(cimResource.GetChannelInfo() + " stopping guard tones");
                 await Task.Delay((int)cimResource.LowLevelGuardToneTrailerDurationInMs);
-                await _vocal.FxoSetPtt((int)cimResource.TxChannel.EamChannelId, false);
-                await _vocal.FxoStopTones((int)cimResource.TxChannel.EamChannelId);
+                await _vocal.FxoSetPtt(cimResource.TxChannel.EamChannelId, false);
+                await _vocal.FxoStopTones(cimResource.TxChannel.EamChannelId);
                 if (cimResource.TxChannel.EamChannelId == cimResource.RxChannel.EamChannelId)
                 {
-                    await _vocal.MuteChannel((int)cimResource.TxChannel.EamChannelId, ChannelMuteStatus.UNMUTE);
+                    await _vocal.MuteChannel(cimResource.TxChannel.EamChannelId, ChannelMuteStatus.UNMUTE);
                 }
 
                 StopGuardToneTimer(cimResource);
@@ -441,20 +441,20 @@ namespace CimClient.Core.Vocal
                 return;
             }
 
-            await _vocal.SetVoiceDelay((int)cimResource.RxChannel.EamChannelId, cimResource.RxChannel.VoiceTxDelayInMs, 0);
+            await _vocal.SetVoiceDelay(cimResource.RxChannel.EamChannelId, cimResource.RxChannel.VoiceTxDelayInMs, 0);
             if (cimResource.TxChannel.EamChannelId == cimResource.RxChannel.EamChannelId)
             {
-                await _vocal.MuteChannel((int)cimResource.TxChannel.EamChannelId, ChannelMuteStatus.MUTE);
+                await _vocal.MuteChannel(cimResource.TxChannel.EamChannelId, ChannelMuteStatus.MUTE);
             }
             else
             {
                 await RadioTransferTxChannelToAnotherConference(cimResource);
-                await _vocal.SetVoiceDelay((int)cimResource.TxChannel.EamChannelId,
-                    (int)cimResource.TxChannel.VoiceTxDelayInMs);
+                await _vocal.SetVoiceDelay(cimResource.TxChannel.EamChannelId,
+                    cimResource.TxChannel.VoiceTxDelayInMs);
             }
             
             await StartNotchFilter(cimResource);
-            await _vocal.FxoSetPtt((int)cimResource.TxChannel.EamChannelId, cimResource.IsRelayClosureOnPttEnabled);
+            await _vocal.FxoSetPtt(cimResource.TxChannel.EamChannelId, cimResource.IsRelayClosureOnPttEnabled);
             await MuteStreamForFourWireRadio(cimResource, false, true);
             if (!pttWasPressed)
             {
@@ -472,11 +472,11 @@ namespace CimClient.Core.Vocal
 
             _logger.LogInformation(
                 cimResource.GetChannelInfo() + " playing guard tones (" + guardToneInfo.GuardToneSequence + ")");
-            await _vocal.FxoSetAdditiveTone((int)cimResource.TxChannel.EamChannelId, false);
-            await _vocal.FxoGenerateTones((int)cimResource.TxChannel.EamChannelId, guardToneInfo.GuardToneSequence);
+            await _vocal.FxoSetAdditiveTone(cimResource.TxChannel.EamChannelId, false);
+            await _vocal.FxoGenerateTones(cimResource.TxChannel.EamChannelId, guardToneInfo.GuardToneSequence);
             if (guardToneInfo.AdditiveGuardToneDelay > 0)
                 await Task.Delay(guardToneInfo.AdditiveGuardToneDelay + 20);
-            await _vocal.FxoSetAdditiveTone((int)cimResource.TxChannel.EamChannelId, true);
+            await _vocal.FxoSetAdditiveTone(cimResource.TxChannel.EamChannelId, true);
             RadioStartGuardToneTimer(cimResource);
         }
 
@@ -518,20 +518,20 @@ namespace CimClient.Core.Vocal
             {
                 _logger.LogInformation(
                     cimResource.GetChannelInfo() + " shared tx channel detected hanging up existing call if any");
-                await _vocal.FxoHangUp((int)cimResource.TxChannel.EamChannelId);
+                await _vocal.FxoHangUp(cimResource.TxChannel.EamChannelId);
             }
 
             ClearSharedTxChannelOnCallFlag(cimResource);
             _logger.LogInformation(
                 cimResource.GetChannelInfo() + " joining tx to (conference#:" + cimResource.ConferenceChannel + ")");
-            ErrorType status = await _vocal.DialSipAddress((int)cimResource.TxChannel.EamChannelId,
+            ErrorType status = await _vocal.DialSipAddress(cimResource.TxChannel.EamChannelId,
                 cimResource.ConferenceChannel);
             if (status == ErrorType.OK)
             {
                 cimResource.TxChannel.OnCall = true;
             }
         
-            await _vocal.SetVoiceDelay((int)cimResource.TxChannel.EamChannelId, cimResource.TxChannel.VoiceTxDelayInMs);
+            await _vocal.SetVoiceDelay(cimResource.TxChannel.EamChannelId, cimResource.TxChannel.VoiceTxDelayInMs);
             await StartNotchFilter(cimResource);
             _logger.LogInformation(
                 $"{cimResource.GetChannelInfo()} joining tx to (conference:{cimResource.ConferenceChannel}, status:{status})");

@@ -87,7 +87,7 @@ public partial class VocalManager : IVocalManager
 
             cimResource.StopAlertDtmfSequenceResetTimer();
             cimResource.IncomingDtmfDigits +=
-            CimClient.Infrastructure.Extensions.DtmfToAscii(dtmfDigit).ToString();
+            Extensions.DtmfToAscii(dtmfDigit).ToString();
             var regex = string.Join("|",
             csvAlertDtmfSequences
             .Where(ads => !string.IsNullOrEmpty(ads.Trim()))
@@ -180,16 +180,12 @@ public partial class VocalManager : IVocalManager
 
     public async Task<ChannelStatus> GetChannelStatus(int channelId)
     {
-        var status = await _vocal.ChannelStatus(channelId);
-
-        return status;
+        return await _vocal.ChannelStatus(channelId);
     }
 
     public async Task<List<ChannelStatus>> GetAllChannelStatus()
     {
-        var results = await _vocal.AllChannelStatus();
-
-        return results;
+        return await _vocal.AllChannelStatus();
     }
 
     public async Task<ErrorType> OffHook(int channelId)

@@ -114,8 +114,8 @@ public partial class VocalManager
 
     private void DeleteOldAtaRecordings()
     {
-        var atFiles = Directory.GetFiles("/root", "*.pcm");
-        foreach (var file in atFiles)
+        var ataFiles = Directory.GetFiles("/root", "*.pcm");
+        foreach (var file in ataFiles)
         {
             File.Delete(file);
         }
@@ -164,11 +164,11 @@ public partial class VocalManager
             cimResource.RadioIncomingDelayTimerStarted = true;
 
             var channel = GetChannel(cimResource, channelId);
-            var timer = cimResource.IncomingCallDelayInMs < channel.VoiceActivityDetectionHangoverDurationInMs
+            var delayInMs = cimResource.IncomingCallDelayInMs < channel.VoiceActivityDetectionHangoverDurationInMs
                 ? channel.VoiceActivityDetectionHangoverDurationInMs
                 : cimResource.IncomingCallDelayInMs;
 
-            var radioIncomingDelayTimer = new Timer(timer);
+            var radioIncomingDelayTimer = new Timer(delayInMs);
             _radioIncomingDelayTimers[channelId] = radioIncomingDelayTimer;
 
             radioIncomingDelayTimer.AutoReset = false;
@@ -255,12 +255,12 @@ public partial class VocalManager
 
         if (cimResource.AutoHangUpTimeoutInMs == 0) return;
 
-        var voiceHandoverDuration =  GetChannel(cimResource, cimResource.RxChannel.EamChannelId);
-        var miliseconds = cimResource.AutoHangUpTimeoutInMs < voiceHandoverDuration.VoiceActivityDetectionHangoverDurationInMs
-            ? voiceHandoverDuration.VoiceActivityDetectionHangoverDurationInMs
+        var channel = GetChannel(cimResource, cimResource.RxChannel.EamChannelId);
+        var milliseconds = cimResource.AutoHangUpTimeoutInMs < channel.VoiceActivityDetectionHangoverDurationInMs
+            ? channel.VoiceActivityDetectionHangoverDurationInMs
             : cimResource.AutoHangUpTimeoutInMs;
 
-        timer = new Timer(miliseconds);
+        timer = new Timer(milliseconds);
         _radioAutoHangupTimers[cimResource.RxChannel.EamChannelId] = timer;
         timer.AutoReset = false;
         timer.Elapsed += (_, _) =>
@@ -299,7 +299,7 @@ public partial class VocalManager
         _logger.LogInformation($"{cimResource.GetChannelInfo()} stopping IncomingCallDelayTimer");
         timer.Stop();
         timer.Dispose();
-        _radioIncomingDelayTimers[channelId] = (null);
+        _radioIncomingDelayTimers[channelId] = null;
         cimResource.RadioIncomingDelayTimerStarted = false;
     }
 

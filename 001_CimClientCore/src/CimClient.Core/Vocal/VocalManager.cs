@@ -37,8 +37,8 @@ public partial class VocalManager : IVocalManager
         _mediator = mediator;
         _client = client;
 
-        if (bool.TryParse(_configuration["System:IsRadioSipConferencingForever"], out var isLed))
-            _isRadioSipConferencingForever = isLed;
+        if (bool.TryParse(_configuration["System:IsRadioSipConferencingForever"], out var isConferencingForever))
+            _isRadioSipConferencingForever = isConferencingForever;
 
         _vocal.OnLogMessage += AddToLogAsync;
     }

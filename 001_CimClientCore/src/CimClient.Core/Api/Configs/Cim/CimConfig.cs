@@ -83,22 +83,22 @@ public class CimConfig
                 if (rangeStr.Length != 2)
                     continue;
 
-                int rx = -1;
-                int tx = -1;
+                int first = -1;
+                int last = -1;
 
-                if (Int32.TryParse(rangeStr[0], out int rxInt))
-                    rx = rxInt;
+                if (Int32.TryParse(rangeStr[0], out int firstInt))
+                    first = firstInt;
 
-                if (Int32.TryParse(rangeStr[1], out int txInt))
-                    tx = txInt;
+                if (Int32.TryParse(rangeStr[1], out int lastInt))
+                    last = lastInt;
 
-                if (rx <= -1 || tx <= -1 || tx < rx)
+                if (first <= -1 || last <= -1 || last < first)
                     continue;
 
-                while (rx <= tx)
+                while (first <= last)
                 {
-                    channelList.Add(rx);
-                    rx++;
+                    channelList.Add(first);
+                    first++;
                 }
             }
         }

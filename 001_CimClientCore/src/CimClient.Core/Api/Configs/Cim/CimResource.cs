@@ -325,21 +325,21 @@ namespace CimClient.Core.Api.Configs.Cim
         private void PopulateFunctionToneParametersForBackwardCompatibility()
         {
             if (IsFunction1ToneEnabled.HasValue)
-                IsTransmit1ToneEnabled = IsFunction1ToneEnabled.HasValue ? IsFunction1ToneEnabled.Value : IsTransmit1ToneEnabled;
+                IsTransmit1ToneEnabled = IsFunction1ToneEnabled.Value;
             if (Function1ToneLevel.HasValue)
-                Transmit1ToneLevel = Function1ToneLevel.HasValue ? Function1ToneLevel.Value : Transmit1ToneLevel;
+                Transmit1ToneLevel = Function1ToneLevel.Value;
             if (Function1ToneFrequency.HasValue)
-                Transmit1ToneFrequency = Function1ToneFrequency.HasValue ? Function1ToneFrequency.Value : Transmit1ToneFrequency;
+                Transmit1ToneFrequency = Function1ToneFrequency.Value;
             if (Function1ToneDurationInMs.HasValue)
-                Transmit1ToneDurationInMs = Function1ToneDurationInMs.HasValue ? Function1ToneDurationInMs.Value : Transmit1ToneDurationInMs;
+                Transmit1ToneDurationInMs = Function1ToneDurationInMs.Value;
             if (IsFunction2ToneEnabled.HasValue)
-                IsTransmit2ToneEnabled = IsFunction2ToneEnabled.HasValue ? IsFunction2ToneEnabled.Value : IsTransmit2ToneEnabled;
+                IsTransmit2ToneEnabled = IsFunction2ToneEnabled.Value;
             if (Function2ToneLevel.HasValue)
-                Transmit2ToneLevel = Function2ToneLevel.HasValue ? Function2ToneLevel.Value : Transmit2ToneLevel;
+                Transmit2ToneLevel = Function2ToneLevel.Value;
             if (Function2ToneFrequency.HasValue)
-                Transmit2ToneFrequency = Function2ToneFrequency.HasValue ? Function2ToneFrequency.Value : Transmit2ToneFrequency;
+                Transmit2ToneFrequency = Function2ToneFrequency.Value;
             if (Function2ToneDurationInMs.HasValue)
-                Transmit2ToneDurationInMs = Function2ToneDurationInMs.HasValue ? Function2ToneDurationInMs.Value : Transmit2ToneDurationInMs;
+                Transmit2ToneDurationInMs = Function2ToneDurationInMs.Value;
         }
 
         public ToneInfo GenerateGuardToneSequence()
