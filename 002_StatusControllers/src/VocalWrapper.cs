@@ -141,7 +141,7 @@ namespace vocal_tellaro_gateway {
 		    ReportStatusPtr = ReportStatusCallback;
 		    MessageReceivePtr = MessageReceiveCallback;
 		    MessageResponsePtr = MessageResponseCallback;
-		    SipNewMessagePtr = ReportStatusCallback;
+		    SipNewMessagePtr = SipNewMessageCallback;
 		    SipNewCallIdPtr = SipNewCallIdCallback;
 		    SipNewCallPtr = SipNewCallCallback;
 		    SipTcpDisconnectPtr = SipTcpDisconnectCallCallback;
@@ -594,7 +594,7 @@ namespace vocal_tellaro_gateway {
         }
 
 	    /* Static C# Callback */
-	    private static void ReportStatusCallback(ushort channel, string message, ushort direction) 
+	    private static void SipNewMessageCallback(ushort channel, string message, ushort direction) 
         {
 		    Callback.NewSipMessage(channel, message, direction);
         }

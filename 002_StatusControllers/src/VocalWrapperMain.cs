@@ -923,7 +923,7 @@ namespace vocal_tellaro_gateway
 
 			if (ChannelInfo[channel].sub_state == VocalWrapper.TELEPHONE_DEVICE_STATE_IDLE)
 			{
-				vocal.SetEvent(VocalWrapper.VCEVENT__OFFHOOK, (ushort)channel);
+				vocal.SetEvent(VocalWrapper.VCEVENT__OFFHOOK, channel);
 			}
 
 			Console.Write("Enter VOIP Dialstring: ");
@@ -962,7 +962,7 @@ namespace vocal_tellaro_gateway
 
 				if (ChannelInfo[channel].sub_state == VocalWrapper.TELEPHONE_DEVICE_STATE_IDLE)
 				{
-					vocal.SetEvent(VocalWrapper.VCEVENT__OFFHOOK, (ushort)channel);
+					vocal.SetEvent(VocalWrapper.VCEVENT__OFFHOOK, channel);
 				}
 				Thread.Sleep(250);
 
@@ -1002,7 +1002,7 @@ namespace vocal_tellaro_gateway
 
 				if (ChannelInfo[channel].sub_state == VocalWrapper.TELEPHONE_DEVICE_STATE_IDLE)
 				{
-					vocal.SetEvent(VocalWrapper.VCEVENT__OFFHOOK, (ushort)channel);
+					vocal.SetEvent(VocalWrapper.VCEVENT__OFFHOOK, channel);
 				}
 				Thread.Sleep(250);
 
@@ -1222,18 +1222,18 @@ namespace vocal_tellaro_gateway
 			}
 
 			Console.Write("Start (1) or Stop (0): ");
-			string ssss = Console.ReadLine();
-			if (string.IsNullOrEmpty(ssss))
+			string choice = Console.ReadLine();
+			if (string.IsNullOrEmpty(choice))
 			{
 				return 0;
 			}
 
-			if (ssss.Equals("0"))
+			if (choice.Equals("0"))
 			{
 				vocal.SetEvent(VocalWrapper.VCEVENT__STOP_TONE_GENERATOR, channel);
 				return 0;
 			}
-			else if (!ssss.Equals("1"))
+			else if (!choice.Equals("1"))
 			{
 				return 0;
 			}
@@ -1275,14 +1275,14 @@ namespace vocal_tellaro_gateway
 			}
 
 			Console.Write("Start (1) or Stop (0): ");
-			string ssss = Console.ReadLine();
+			string choice = Console.ReadLine();
 
-			if (string.IsNullOrEmpty(ssss))
+			if (string.IsNullOrEmpty(choice))
 			{
 				return 0;
 			}
 
-			if (ssss.Equals("1"))
+			if (choice.Equals("1"))
 			{
 				// start TD
 				Console.Write("Starting tone detector on channel {0}\n", channel + 1);
@@ -1351,8 +1351,8 @@ namespace vocal_tellaro_gateway
 			Console.Write("   2: Radio RX\n");
 			Console.Write("   3: Radio TX\n");
 
-			string ssss = Console.ReadLine();
-			if (ssss.Length == 0)
+			string choice = Console.ReadLine();
+			if (choice.Length == 0)
 			{
 				return 0;
 			}
@@ -1360,7 +1360,7 @@ namespace vocal_tellaro_gateway
 			int value;
 			try
 			{
-				value = int.Parse(ssss);
+				value = int.Parse(choice);
 			}
 			catch (System.FormatException e)
 			{
@@ -1400,16 +1400,16 @@ namespace vocal_tellaro_gateway
 			}
 
 			Console.Write("Start (1) or Stop (0): ");
-			string ssss = Console.ReadLine();
+			string choice = Console.ReadLine();
 
 			int start;
 			string message;
-			if (ssss[0] == '1')
+			if (choice[0] == '1')
 			{
 				start = 1;
 				message = "Starting";
 			}
-			else if (ssss[0] == '0')
+			else if (choice[0] == '0')
 			{
 				start = 0;
 				message = "Stopping";
@@ -1420,21 +1420,21 @@ namespace vocal_tellaro_gateway
 			}
 
 			Console.Write("TX (1), RX (2) or Both (3) ");
-			ssss = Console.ReadLine();
+			choice = Console.ReadLine();
 
 			int mode;
 			string modestr;
-			if (ssss[0] == '1')
+			if (choice[0] == '1')
 			{
 				mode = 1;
 				modestr = "TX";
 			}
-			else if (ssss[0] == '2')
+			else if (choice[0] == '2')
 			{
 				mode = 2;
 				modestr = "RX";
 			}
-			else if (ssss[0] == '3')
+			else if (choice[0] == '3')
 			{
 				mode = 3;
 				modestr = "TX and RX";
@@ -1470,8 +1470,8 @@ namespace vocal_tellaro_gateway
 
 			Console.Write("Radio Control\n");
 			Console.Write("On (1) or Off (0)\n");
-			string ssss = Console.ReadLine();
-			if (ssss[0] != '1')
+			string choice = Console.ReadLine();
+			if (choice[0] != '1')
 			{
 				vocal.StopRadioControl(channel);
 				return 1;
@@ -1480,13 +1480,13 @@ namespace vocal_tellaro_gateway
 			Console.Write("Mode:\n");
 			Console.Write("   1. VOX\n");
 			Console.Write("   2. VAD\n");
-			ssss = Console.ReadLine();
-			if (ssss[0] == '1')
+			choice = Console.ReadLine();
+			if (choice[0] == '1')
 			{
 				Console.Write("Starting VOX detection on channel {0}\n", channel);
 				type = VocalWrapper.RADIO_CONTROL_TYPE_VOX;
 			}
-			else if (ssss[0] == '2')
+			else if (choice[0] == '2')
 			{
 				Console.Write("Starting VAD detection on channel {0}\n", channel);
 				type = VocalWrapper.RADIO_CONTROL_TYPE_VAD;
@@ -1571,13 +1571,13 @@ namespace vocal_tellaro_gateway
 			Console.Write("Options:\n");
 			Console.Write("   1: Dump Registers\n");
 
-			string ssss = Console.ReadLine();
-			if (ssss.Length == 0)
+			string choice = Console.ReadLine();
+			if (choice.Length == 0)
 			{
 				return -1;
 			}
 
-			if (ssss[0] == '1')
+			if (choice[0] == '1')
 			{
 				I2CDumpRegisters();
 			}
@@ -1632,7 +1632,7 @@ namespace vocal_tellaro_gateway
 
 			string input = Console.ReadLine();
 			int index = -1;
-			int index2 = -1;
+			int channel = -1;
 			try
 			{
 				index = Int32.Parse(input);
@@ -1704,7 +1704,7 @@ namespace vocal_tellaro_gateway
 					string id = Console.ReadLine();
 					try
 					{
-						index2 = Int32.Parse(id) - 1;
+						channel = Int32.Parse(id) - 1;
 					}
 					catch (Exception e)
 					{
@@ -1713,7 +1713,7 @@ namespace vocal_tellaro_gateway
 
 					if (color == 1) { index = VocalWrapper.LED_CIM_LED_RED; } else { index = VocalWrapper.LED_CIM_LED_GREEN; };
 
-					if ((index2 < 0) || (index2 >= 16))
+					if ((channel < 0) || (channel >= 16))
 					{
 						/* error */
 						return 0;
@@ -1748,8 +1748,8 @@ namespace vocal_tellaro_gateway
 				return 0;
 			}
 
-			Console.Write("Setting Led {0}:{1} to {2}\n", index, index2, state);
-			vocal.SetLed(index, index2, state);
+			Console.Write("Setting Led {0}:{1} to {2}\n", index, channel, state);
+			vocal.SetLed(index, channel, state);
 
 			return 1;
 		}
@@ -1760,41 +1760,41 @@ namespace vocal_tellaro_gateway
 			{
 				Console.Write("Setting OPIM Audio Routes\n");
 				vocal.ClearAllAudioRoutes();
-				vocal.AddAudioRoute(264, 259);
-				vocal.AddAudioRoute(265, 259);
-				vocal.AddAudioRoute(266, 260);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__PRIMARY_HANDSET, VocalWrapper.OPIM_AUDIO__GAIN_AMPLIFIER_LEFT);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__SECONDARY_HANDSET, VocalWrapper.OPIM_AUDIO__GAIN_AMPLIFIER_LEFT);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__AUX_INPUT, VocalWrapper.OPIM_AUDIO__GAIN_AMPLIFIER_RIGHT);
 
-				vocal.AddAudioRoute(261, 264);
-				vocal.AddAudioRoute(261, 265);
-				vocal.AddAudioRoute(261, 267);
-				vocal.AddAudioRoute(262, 268);
-				vocal.AddAudioRoute(257, 264);
-				vocal.AddAudioRoute(257, 265);
-				vocal.AddAudioRoute(257, 267);
-				vocal.AddAudioRoute(258, 268);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__LINE_IN_LEFT, VocalWrapper.OPIM_AUDIO__PRIMARY_HANDSET);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__LINE_IN_LEFT, VocalWrapper.OPIM_AUDIO__SECONDARY_HANDSET);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__LINE_IN_LEFT, VocalWrapper.OPIM_AUDIO__SELECTED_SPEAKER);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__LINE_IN_RIGHT, VocalWrapper.OPIM_AUDIO__UNSELECTED_SPEAKER);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__VOLUME_CONTROL_LEFT, VocalWrapper.OPIM_AUDIO__PRIMARY_HANDSET);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__VOLUME_CONTROL_LEFT, VocalWrapper.OPIM_AUDIO__SECONDARY_HANDSET);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__VOLUME_CONTROL_LEFT, VocalWrapper.OPIM_AUDIO__SELECTED_SPEAKER);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__VOLUME_CONTROL_RIGHT, VocalWrapper.OPIM_AUDIO__UNSELECTED_SPEAKER);
 
-				vocal.AddAudioRoute(259, 263);
-				vocal.AddAudioRoute(260, 263);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__GAIN_AMPLIFIER_LEFT, VocalWrapper.OPIM_AUDIO__LINE_OUT);
+				vocal.AddAudioRoute(VocalWrapper.OPIM_AUDIO__GAIN_AMPLIFIER_RIGHT, VocalWrapper.OPIM_AUDIO__LINE_OUT);
 			}
 			else if (BoardIsOPRA())
 			{
 				Console.Write("Setting OPRA Audio Routes\n");
 				vocal.ClearAllAudioRoutes();
-				vocal.AddAudioRoute(261, 259);
-				vocal.AddAudioRoute(262, 260);
+				vocal.AddAudioRoute(VocalWrapper.OPRA_AUDIO__LINE_IN_LEFT, VocalWrapper.OPRA_AUDIO__GAIN_AMPLIFIER_LEFT);
+				vocal.AddAudioRoute(VocalWrapper.OPRA_AUDIO__LINE_IN_RIGHT, VocalWrapper.OPRA_AUDIO__GAIN_AMPLIFIER_RIGHT);
 
-				vocal.AddAudioRoute(261, 265);
-				vocal.AddAudioRoute(262, 266);
-				vocal.AddAudioRoute(261, 263);
-				vocal.AddAudioRoute(262, 264);
+				vocal.AddAudioRoute(VocalWrapper.OPRA_AUDIO__LINE_IN_LEFT, VocalWrapper.OPRA_AUDIO__AUX_OUT);
+				vocal.AddAudioRoute(VocalWrapper.OPRA_AUDIO__LINE_IN_RIGHT, VocalWrapper.OPRA_AUDIO__OPRA_OUT);
+				vocal.AddAudioRoute(VocalWrapper.OPRA_AUDIO__LINE_IN_LEFT, VocalWrapper.OPRA_AUDIO__LINE_OUT_LEFT);
+				vocal.AddAudioRoute(VocalWrapper.OPRA_AUDIO__LINE_IN_RIGHT, VocalWrapper.OPRA_AUDIO__LINE_OUT_RIGHT);
 
-				vocal.AddAudioRoute(257, 263);
-				vocal.AddAudioRoute(257, 265);
-				vocal.AddAudioRoute(258, 264);
-				vocal.AddAudioRoute(258, 266);
+				vocal.AddAudioRoute(VocalWrapper.OPRA_AUDIO__VOLUME_CONTROL_LEFT, VocalWrapper.OPRA_AUDIO__LINE_OUT_LEFT);
+				vocal.AddAudioRoute(VocalWrapper.OPRA_AUDIO__VOLUME_CONTROL_LEFT, VocalWrapper.OPRA_AUDIO__AUX_OUT);
+				vocal.AddAudioRoute(VocalWrapper.OPRA_AUDIO__VOLUME_CONTROL_RIGHT, VocalWrapper.OPRA_AUDIO__LINE_OUT_RIGHT);
+				vocal.AddAudioRoute(VocalWrapper.OPRA_AUDIO__VOLUME_CONTROL_RIGHT, VocalWrapper.OPRA_AUDIO__OPRA_OUT);
 
-				vocal.SetControl(2050, 1);
-				vocal.SetControl(2052, 1);
+				vocal.SetControl(VocalWrapper.OPRA_OUTPUT__AUX_OUTPUT_POWER, 1);
+				vocal.SetControl(VocalWrapper.OPRA_OUTPUT__OPRA_OUTPUT_POWER, 1);
 			}
 		}
 
@@ -1804,22 +1804,22 @@ namespace vocal_tellaro_gateway
 			Console.Write("   1: Disabled all routes\n");
 			Console.Write("   2: Enable a route\n");
 
-			string ssss = Console.ReadLine();
-			int api;
+			string choice = Console.ReadLine();
+			int option;
 			try
 			{
-				api = int.Parse(ssss);
+				option = int.Parse(choice);
 			}
 			catch (System.Exception e)
 			{
 				return 0;
 			}
 
-			if (api == 1)
+			if (option == 1)
 			{
 				vocal.ClearAllAudioRoutes();
 			}
-			else if (api == 2)
+			else if (option == 2)
 			{
 				Console.Write("Options:\n");
 				Console.Write("   1: VOLUME_CONTROL_LEFT\n");
@@ -1844,8 +1844,8 @@ namespace vocal_tellaro_gateway
 				int input_id, output_id;
 				try
 				{
-					input_id = int.Parse(inputbuf) | 0x100;
-					output_id = int.Parse(outputbuf) | 0x100;
+					input_id = int.Parse(inputbuf) | VocalWrapper.GD_FLAG_AUDIO;
+					output_id = int.Parse(outputbuf) | VocalWrapper.GD_FLAG_AUDIO;
 				}
 				catch (System.Exception e)
 				{
@@ -2106,9 +2106,7 @@ namespace vocal_tellaro_gateway
 
 		private int MenuLcd()
 		{
-			var (v1, v2) = vocal.LcdGetSize();
-			LcdRows = v1;
-			LcdCols = v2;
+			(LcdRows, LcdCols) = vocal.LcdGetSize();
 			Console.Write("\n");
 			Console.Write("LCD Size: ({0} x {1})\n", LcdRows, LcdCols);
 
